@@ -1,0 +1,6 @@
+namespace EAEnhancer.Licensing;
+
+/// <summary>
+/// Request payload for license revocation.
+/// </summary>
+public sealed record LicenseRevokeRequest(string LicenseKey);
