@@ -24,7 +24,7 @@ public static class LicenseClockHighWater
     {
         // Only a valid, non-trial result is checked and recorded. Every other result is returned
         // untouched and leaves the stored state as it was.
-        if (result.Status != LicenseStatus.Valid || result.IsTrial)
+        if (result.Status != LicenseStatus.Active || result.IsTrial)
         {
             return result;
         }

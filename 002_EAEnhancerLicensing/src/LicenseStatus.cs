@@ -10,5 +10,6 @@ public enum LicenseStatus
     Expired,
     Revoked,
     Unreachable,
-    WrongMachine
+    WrongMachine,
+    InvalidSignature
 }

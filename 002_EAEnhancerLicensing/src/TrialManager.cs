@@ -56,11 +56,11 @@ public sealed class TrialManager
                 var expiresAt = machineMarker.FirstRunUtc.AddDays(machineMarker.TrialDays);
                 return new TrialResult(
                     TrialStatus.Expired,
-                    DaysLeft: 0,
+                    DaysRemaining: 0,
                     SuccessfulCompilations: 0,
                     MaxSuccessfulCompilations: _maxCompiles,
-                    ExpiresAtUtc: expiresAt,
-                    MinutesLeft: 0);
+                    ExpiresUtc: expiresAt,
+                    MinutesRemaining: 0);
             }
 
             // First run and last seen both start at now, with zero compilations.
@@ -70,15 +70,15 @@ public sealed class TrialManager
             // user contexts on this machine see the same countdown start.
             MachineTrialMarker.Write(_productFolderName, fingerprint, now, _trialDays);
             // The first evaluation reports the full configured trial. For example, 14 days gives
-            // DaysLeft 14 and MinutesLeft 20160.
+            // DaysRemaining 14 and MinutesRemaining 20160.
             var newExpiresAt = now.AddDays(_trialDays);
             return new TrialResult(
                 TrialStatus.Active,
-                DaysLeft: _trialDays,
+                DaysRemaining: _trialDays,
                 SuccessfulCompilations: 0,
                 MaxSuccessfulCompilations: _maxCompiles,
-                ExpiresAtUtc: newExpiresAt,
-                MinutesLeft: (int)Math.Max(0, (newExpiresAt - now).TotalMinutes));
+                ExpiresUtc: newExpiresAt,
+                MinutesRemaining: (int)Math.Max(0, (newExpiresAt - now).TotalMinutes));
         }
 
         if (!string.IsNullOrEmpty(fingerprint))
@@ -120,8 +120,8 @@ public sealed class TrialManager
         if (remaining <= TimeSpan.Zero)
             return new TrialResult(TrialStatus.Expired, 0, state.SuccessfulCompilations, _maxCompiles, expiresAtUtc, 0);
 
-        // Reaching the compile cap expires the trial even while calendar time remains. DaysLeft
-        // and MinutesLeft are still reported. DaysLeft truncates, so 1.9 days left shows as 1.
+        // Reaching the compile cap expires the trial even while calendar time remains. DaysRemaining
+        // and MinutesRemaining are still reported. DaysRemaining truncates, so 1.9 days left shows as 1.
         if (state.SuccessfulCompilations >= _maxCompiles)
             return new TrialResult(TrialStatus.Expired, Math.Max(0, (int)remaining.TotalDays), state.SuccessfulCompilations, _maxCompiles, expiresAtUtc, (int)Math.Max(0, remaining.TotalMinutes));
 

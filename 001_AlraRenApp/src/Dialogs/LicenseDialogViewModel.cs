@@ -194,7 +194,7 @@ public partial class LicenseDialogViewModel : ObservableObject
 
             RefreshState();
             // Only a paid, valid license closes the dialog; loading a trial file keeps it open.
-            if (_licenseManager.Result.Status == LicenseStatus.Valid && !_licenseManager.Result.IsTrial)
+            if (_licenseManager.Result.Status == LicenseStatus.Active && !_licenseManager.Result.IsTrial)
             {
                 // Close the dialog on successful paid activation.
                 try { _window.DialogResult = true; } catch { }
@@ -239,7 +239,7 @@ public partial class LicenseDialogViewModel : ObservableObject
 
         switch (result.Status)
         {
-            case LicenseStatus.Valid when !result.IsTrial:
+            case LicenseStatus.Active when !result.IsTrial:
                 DisplayDetail = result.IsLifetime
                     ? $"Registered to: {_licenseManager.DisplayLicensedTo}\nValid until: Unlimited"
                     : $"Registered to: {_licenseManager.DisplayLicensedTo}\nTime remaining: {_licenseManager.DisplayCountdown}\nValid until: {_licenseManager.DisplayValidTill}";
@@ -249,7 +249,7 @@ public partial class LicenseDialogViewModel : ObservableObject
                 Status = "License verified successfully.";
                 break;
 
-            case LicenseStatus.Valid when result.IsTrial:
+            case LicenseStatus.Active when result.IsTrial:
                 // A null expiry renders as an empty date after "Trial ends:".
                 DisplayDetail = $"Time remaining: {_licenseManager.DisplayCountdown}\nTrial ends: {result.LicenseExpiresAt?.ToLocalTime():dd MMM yyyy HH:mm}";
                 HasDetail = true;
@@ -274,7 +274,7 @@ public partial class LicenseDialogViewModel : ObservableObject
                     : "License expired — features are locked until a valid license is loaded.";
                 break;
 
-            case LicenseStatus.MachineMismatch:
+            case LicenseStatus.WrongMachine:
                 DisplayDetail = string.IsNullOrWhiteSpace(result.Message)
                     ? "This license is registered to a different machine.\nContact support if you need to transfer it."
                     : result.Message;

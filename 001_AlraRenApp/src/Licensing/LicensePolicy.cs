@@ -8,7 +8,7 @@ public static class LicensePolicy
     /// A grace period grants access even when Status is not Valid.
     /// </summary>
     public static bool CanUseLicensedFeatures(LicenseValidationResult r)
-        => r.Status == LicenseStatus.Valid
+        => r.Status == LicenseStatus.Active
            || r.IsGracePeriod;
 
     public static bool HasFeature(LicenseValidationResult r, string feature)
@@ -49,13 +49,13 @@ public static class LicensePolicy
 
         // Any status other than Valid or Expired shows zero builds and no source, even during a
         // grace period.
-        if (r.Status == LicenseStatus.HardwareMismatch)
+        if (r.Status == LicenseStatus.WrongMachine)
             return "Wrong machine · 0 builds left · no source";
 
         if (r.Status == LicenseStatus.Revoked)
             return "License revoked · 0 builds left · no source";
 
-        if (r.Status != LicenseStatus.Valid)
+        if (r.Status != LicenseStatus.Active)
             return "Unlicensed · 0 builds left · no source";
 
         var title = string.IsNullOrWhiteSpace(r.Label)
@@ -90,7 +90,7 @@ public static class LicensePolicy
     {
         // A Valid non-trial licence without an expiry counts as unlimited before access checks
         // run.
-        if (r.IsLifetime || (r.LicenseExpiresAt is null && r.Status == LicenseStatus.Valid && !r.IsTrial))
+        if (r.IsLifetime || (r.LicenseExpiresAt is null && r.Status == LicenseStatus.Active && !r.IsTrial))
             return "Unlimited";
 
         if (!CanUseLicensedFeatures(r))

@@ -166,7 +166,7 @@ public sealed class LicenseVerifier
             !CryptographicOperations.FixedTimeEquals(lockedFp, currentFp))
         {
             return new LicenseValidationResult(
-                LicenseStatus.HardwareMismatch, null, null,
+                LicenseStatus.WrongMachine, null, null,
                 DateTimeOffset.UtcNow, false, 0,
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase),
                 "This license is registered to a different machine. Contact support to transfer it.",
@@ -213,7 +213,7 @@ public sealed class LicenseVerifier
         // A missing expiry is reported as DateTimeOffset.MaxValue. The identity string is
         // "LicenseId|CustomerName", or just CustomerName when there is no id.
         return new LicenseValidationResult(
-            LicenseStatus.Valid,
+            LicenseStatus.Active,
             payload.ExpiresUtc ?? DateTimeOffset.MaxValue,
             payload.ExpiresUtc ?? DateTimeOffset.MaxValue,
             now, false, 0, features,
@@ -222,7 +222,7 @@ public sealed class LicenseVerifier
             string.IsNullOrWhiteSpace(payload.LicenseId) ? payload.CustomerName : $"{payload.LicenseId}|{payload.CustomerName}",
             payload.Label,
             payload.MaxSuccessfulCompilations,
-            allowSourceExport: payload.AllowSourceExport || features.Contains("source") || features.Contains("mq5") || features.Contains("pro"));
+            AllowSourceExport: payload.AllowSourceExport || features.Contains("source") || features.Contains("mq5") || features.Contains("pro"));
     }
 
     private static IReadOnlySet<string> ToFeatureSet(IReadOnlyList<string> features)

@@ -89,7 +89,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         !TestGateDisabled &&
         Result.LicenseExpiresAt.HasValue &&
         !Result.IsLifetime &&
-        Result.Status != LicenseStatus.Unlicensed;
+        Result.Status != LicenseStatus.Unreachable;
 
     public string MachineFingerprint => _machineFingerprint;
 
@@ -98,9 +98,9 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
     /// state gives an empty string.
     /// </summary>
     public string StoredLicenseKey =>
-        Result.Status == LicenseStatus.Valid && !string.IsNullOrWhiteSpace(Result.LicenseKey)
+        Result.Status == LicenseStatus.Active && !string.IsNullOrWhiteSpace(Result.LicenseKey)
             ? Result.LicenseKey
-            : Result.Status == LicenseStatus.Valid && Result.IsTrial
+            : Result.Status == LicenseStatus.Active && Result.IsTrial
                 ? "trial"
                 : string.Empty;
 
@@ -239,7 +239,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
             // The candidate is checked against this machine and the legacy fingerprints before
             // anything is copied, so a file that fails leaves the installed licence untouched.
             var verification = VerifyFile(sourceLicFilePath);
-            if (verification.Status != LicenseStatus.Valid)
+            if (verification.Status != LicenseStatus.Active)
             {
                 SetResult(verification);
                 return false;
@@ -289,7 +289,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         // than the source file. Any exception it throws reaches the caller instead of becoming an
         // "install failed" result.
         Resolve();
-        return Result.Status == LicenseStatus.Valid;
+        return Result.Status == LicenseStatus.Active;
     }
 
     public string DiagnoseCandidate(string sourceLicFilePath)
@@ -427,7 +427,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         }
 
         CrashBreadcrumbs.Mark("LicenseManager.Resolve:verifier", verifier.Status.ToString());
-        if (verifier.Status == LicenseStatus.Valid)
+        if (verifier.Status == LicenseStatus.Active)
         {
             try
             {
@@ -439,7 +439,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
                         "AlraRen",
                         LicenseConfiguration.LicenseClockRegistryPath,
                         _machineFingerprint);
-                if (verifier.Status == LicenseStatus.Valid && !verifier.IsTrial && verifier.MaxSuccessfulCompilations is not null)
+                if (verifier.Status == LicenseStatus.Active && !verifier.IsTrial && verifier.MaxSuccessfulCompilations is not null)
                 {
                     var key = UsageKey(verifier);
                     var used = _usageStore.GetCount(key, _machineFingerprint);
@@ -483,7 +483,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         {
             case TrialStatus.Active:
                 nextResult = new LicenseValidationResult(
-                    LicenseStatus.Valid,
+                    LicenseStatus.Active,
                     trial.ExpiresUtc ?? DateTimeOffset.UtcNow.AddDays(Math.Max(0, trial.DaysRemaining)),
                     null, DateTimeOffset.UtcNow,
                     false, 0, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Core", "BuildCenter", "ea" },
@@ -503,7 +503,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
 
             default:
                 nextResult = new LicenseValidationResult(
-                    LicenseStatus.Unlicensed, null, null, DateTimeOffset.UtcNow,
+                    LicenseStatus.Unreachable, null, null, DateTimeOffset.UtcNow,
                     false, 0, new HashSet<string>(StringComparer.OrdinalIgnoreCase),
                     "Trial state invalid. Contact support.", false, true, null, "Trial", null, false, 0, null);
                 break;
@@ -580,7 +580,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         // Once a valid timed licence reaches its expiry, the tick re-resolves instead of just
         // refreshing the text, so features turn off without a restart.
         if (Result.LicenseExpiresAt.HasValue && !Result.IsLifetime &&
-            Result.Status == LicenseStatus.Valid)
+            Result.Status == LicenseStatus.Active)
         {
             if (Result.LicenseExpiresAt.Value <= DateTimeOffset.UtcNow)
             {
@@ -638,7 +638,7 @@ public sealed partial class LicenseManager : ObservableObject, IDisposable
         var shouldRun = !TestGateDisabled &&
             Result.LicenseExpiresAt.HasValue &&
             !Result.IsLifetime &&
-            Result.Status != LicenseStatus.Unlicensed;
+            Result.Status != LicenseStatus.Unreachable;
 
         if (!shouldRun)
         {

@@ -141,7 +141,7 @@ namespace AlraRen.App.Services
                     return Task.FromResult<string?>(null);
 
                 var lic = _license();
-                if (lic.Result.Status != EAEnhancer.Licensing.LicenseStatus.Valid)
+                if (lic.Result.Status != EAEnhancer.Licensing.LicenseStatus.Active)
                     return Task.FromResult<string?>(null);
 
                 // Without a cap and without a trial there is nothing to count, so an id is issued

@@ -1,5 +1,3 @@
-using AlraRen.Engine.Build;
-
 namespace AlraRen.Engine.BuildCenter;
 
 /// <summary>

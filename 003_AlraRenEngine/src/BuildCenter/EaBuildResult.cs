@@ -1,6 +1,3 @@
-using AlraRen.Engine.Build;
-using AlraRen.Licensing;
-
 namespace AlraRen.Engine.BuildCenter;
 
 /// <summary>

@@ -2,8 +2,6 @@ using EAEnhancer.Licensing;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlraRen.Engine.Parser;
-using AlraRen.Engine.Parser.CollectionManager;
 
 namespace AlraRen.Engine.CollectionManager;
 

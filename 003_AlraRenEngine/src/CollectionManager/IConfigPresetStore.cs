@@ -6,7 +6,7 @@ public interface IConfigPresetStore
     /// <summary>
     /// Loads the preset without taking a name.
     /// </summary>
-    Task<CollectionPreset> LoadAsync(CancellationToken cancellationToken = default);
+    Task<CollectionPreset?> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The name is passed when saving, while loading and deleting take no name.

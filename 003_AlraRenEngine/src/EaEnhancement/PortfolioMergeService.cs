@@ -160,14 +160,14 @@ public sealed class PortfolioMergeService
     /// The lightweight analysis used for rendering: Magic_Number, Strategy Name and whether
     /// <c>StrategyManager::GetStrategy</c> is present.
     /// </summary>
-    public PortfolioAnalysisResult PAnalyseEAHtml(string content)
+    public EaAnalysis PAnalyseEAHtml(string content)
     {
         var mm = Regex.Match(content, @"static\s+input\s+int\s+Magic_Number\s*=\s*([+-]?\d+)", RegexOptions.CultureInvariant);
         int? magic = mm.Success && int.TryParse(mm.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) ? m : (int?)null;
         var snm = Regex.Match(content, @"strategy\s*\.\s*StrategyName\s*=\s*""([^""]+)""", RegexOptions.CultureInvariant);
         string name = snm.Success ? snm.Groups[1].Value : "(unnamed)";
         bool hasGetStrategy = Regex.IsMatch(content, @"Strategy\s*\*\s*StrategyManager\s*::\s*GetStrategy\s*\(\s*void\s*\)", RegexOptions.CultureInvariant);
-        return new PortfolioAnalysisResult(magic, name, hasGetStrategy, hasGetStrategy ? null : "StrategyManager::GetStrategy not found");
+        return new EaAnalysis(magic, name, hasGetStrategy, hasGetStrategy ? null : "StrategyManager::GetStrategy not found");
     }
 
     /// <summary>

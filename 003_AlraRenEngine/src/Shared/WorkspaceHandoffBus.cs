@@ -22,3 +22,20 @@ public enum HandoffKind
     /// <summary>Requests navigation to Build Center.</summary>
     OpenBuildCenter,
 }
+
+/// <summary>What one module hands to another.</summary>
+public sealed class HandoffPayload
+{
+    public WorkspaceModule TargetModule { get; init; }
+    public HandoffKind Kind { get; init; }
+    public string SourceModuleName { get; init; } = "";
+    public string StatusHint { get; init; } = "";
+}
+
+/// <summary>In-process bus: every published payload is raised to the subscribers.</summary>
+public sealed class WorkspaceHandoffBus : IWorkspaceHandoffBus
+{
+    public event EventHandler<HandoffPayload>? HandoffRequested;
+
+    public void Publish(HandoffPayload payload) => HandoffRequested?.Invoke(this, payload);
+}

@@ -4,7 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace EAEnhancer.Licensing.Internal;
+namespace AlraRen.Engine.Shared;
 
 /// <summary>
 /// Size-capped file reads so an oversize input never reaches its format

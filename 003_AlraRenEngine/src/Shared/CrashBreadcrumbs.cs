@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace EAEnhancer.Licensing.Internal;
+namespace AlraRen.Engine.Shared;
 
 /// <summary>
 /// Durable stage markers for crashes that bypass every managed handler —
