@@ -6,6 +6,7 @@ using System.Runtime.Versioning;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EAEnhancer.Licensing;
 using AlraRen.App.Licensing;
+using LicensePolicy = AlraRen.App.Licensing.LicensePolicy;
 using AlraRen.Engine.Shared;
 using Microsoft.Extensions.DependencyInjection;
 

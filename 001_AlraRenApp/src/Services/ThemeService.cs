@@ -7,6 +7,9 @@ namespace AlraRen.App.Services
 {
     public sealed record ThemeDefinition(string Id, string DisplayName, Uri Uri, bool IsLight);
 
+    /// <summary>The two kinds every theme falls into (see <see cref="ThemeDefinition.IsLight"/>).</summary>
+    public enum AppTheme { Dark, Light }
+
     public sealed class ThemeService
     {
         /// <summary>
