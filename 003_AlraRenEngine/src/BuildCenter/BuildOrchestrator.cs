@@ -16,7 +16,7 @@ namespace AlraRen.Engine.BuildCenter;
 /// End-to-end local build orchestration (API-free): resolve metadata, enforce the build quota,
 /// isolate a workspace, stage resources with path-traversal protection, compile with MetaEditor
 /// (serialized per install), and publish the EX5 deterministically. Publish failures after a
-/// valid compile surface as a cleanly non-destructive <see cref="BuildStatus.PartialSuccess"/>.
+/// valid compile surface as a cleanly non-destructive <see cref="BuildStatus.SucceededWithWarnings"/>.
 /// </summary>
 public sealed class BuildOrchestrator(
     ICompilationQuotaService quota,
@@ -125,9 +125,12 @@ public sealed class BuildOrchestrator(
         // A refused overlap returns before any quota, workspace or file is touched.
         if (gate is null)
         {
-            return new EaBuildResult(BuildStatus.Canceled,
-                "Another build is already in progress; wait for it to finish before starting another.", LogPath: null,
-                new[] { new BuildDiagnostic("Warning", "A build is already running.", null, null, "BUILD_ALREADY_RUNNING") });
+            return EaBuildResult.Blocked(
+                "Another build is already in progress; wait for it to finish before starting another.") with
+            {
+                Status = BuildStatus.Cancelled,
+                Diagnostics = new[] { new BuildDiagnostic("Warning", "A build is already running.", null, "BUILD_ALREADY_RUNNING") }
+            };
         }
         // Disposing this lease releases the gate on every exit path, including exceptions and
         // early returns.
@@ -136,14 +139,18 @@ public sealed class BuildOrchestrator(
         var buildStartUtc = DateTime.UtcNow;
         var requestLicenseKey = licenseKey ?? license?.LicenseKey ?? "local";
         var entitlement = GetEntitlement(license, requestLicenseKey);
-        // A valid license whose entitlement carries no paid limit is blocked here. Otherwise the
-        // Pro branch below would dereference a null PaidLimit.
-        if (license?.EffectiveStatus == LicenseState.Valid && entitlement.PaidLimit is null)
+        EaBuildResult Fail(string message, IReadOnlyList<BuildDiagnostic>? diags = null, string output = "") =>
+            EaBuildResult.Failed(message, diags ?? [], DateTime.UtcNow - buildStartUtc,
+                diags?.Count(d => d.Severity == "Error") ?? 0, diags?.Count(d => d.Severity == "Warning") ?? 0, entitlement, output);
+        // A valid license whose entitlement grants no compile is blocked here.
+        if (license?.Status == LicenseStatus.Active && !entitlement.CanCompile)
         {
-            return new EaBuildResult(BuildStatus.BlockedEntitlement,
+            return EaBuildResult.Blocked(
                 "Public entitlement artifact is fail-closed and includes no feature set for local builds.",
-                LogPath: null,
-                new[] { new BuildDiagnostic("Error", "Entitlement artifact is missing or invalid.", null, null, "ENTITLEMENT_REQUIRED") });
+                entitlement) with
+            {
+                Diagnostics = new[] { new BuildDiagnostic("Error", "Entitlement artifact is missing or invalid.", null, "ENTITLEMENT_REQUIRED") }
+            };
         }
 
         BuildPathSettings paths;
@@ -164,8 +171,8 @@ public sealed class BuildOrchestrator(
         // Probing happens before the quota is reserved, so a missing MetaEditor or MQL5 root costs
         // no build.
         var env = _metaEditor.Probe(paths);
-        if (!env.MetaEditorFound) return new EaBuildResult(BuildStatus.BlockedEnvironment, env.Message);
-        if (!env.Mql5RootFound) return new EaBuildResult(BuildStatus.BlockedEnvironment, env.Message ?? "MQL5 root not found.");
+        if (!env.MetaEditorFound) return EaBuildResult.Blocked(env.Message ?? "MetaEditor64.exe not found.", entitlement);
+        if (!env.Mql5RootFound) return EaBuildResult.Blocked(env.Message ?? "MQL5 root not found.", entitlement);
         ct.ThrowIfCancellationRequested();
 
         // Reject the build before allocating a workspace/reserving quota when Direct DLL
@@ -175,43 +182,40 @@ public sealed class BuildOrchestrator(
             (string.IsNullOrWhiteSpace(effectiveRoots.Mql5Root) ||
              string.IsNullOrWhiteSpace(effectiveRoots.Mt5InstallPath)))
         {
-            return new EaBuildResult(BuildStatus.Error,
-                "Direct DLL Debugging requires explicit MQL5 and MT5 paths in the artifact; compatibility terminal staging is rejected.", null,
+            return Fail(
+                "Direct DLL Debugging requires explicit MQL5 and MT5 paths in the artifact; compatibility terminal staging is rejected.",
                 new[] { new BuildDiagnostic("Error",
                     "Artifact-only Direct DLL Debugging requires explicit MQL5 and MT5 roots; compatibility terminal staging is rejected.",
-                    null, null, "DIRECT_DLL_DEBUG_ARTIFACT_REQUIRES_EXPLICIT_ROOTS") });
+                    null, "DIRECT_DLL_DEBUG_ARTIFACT_REQUIRES_EXPLICIT_ROOTS") });
         }
 
         // Reserve the build quota only once every early (non-quota-consuming) guard above has
         // passed, so a build blocked by environment or artifact-safety checks allocates no
         // workspace and burns no monthly build.
-        QuotaLease lease;
+        string reservation;
         try
         {
-            // Pro plans take a lease unconditionally. Free plans get null once the free limit is
-            // reached, and that null is turned into an exception. Quota failures that surface as
-            // InvalidOperationException become BlockedQuota instead of Error.
-            lease = entitlement.IsPro
-                ? _quota.AcquireLease(entitlement.PaidLimit!.Value, requestLicenseKey)
-                : _quota.TryAcquireLease(entitlement.FreeLimit!.Value, requestLicenseKey)
-                  ?? throw new QuotaExceededException(
-                      $"Monthly build quota of {entitlement.FreeLimit!.Value} reached for free plan. Upgrade for a higher limit.");
+            // The quota service gives null once the limit is reached, and that null is turned into
+            // an exception. Quota failures that surface as InvalidOperationException become Blocked
+            // instead of Failed.
+            reservation = await _quota.TryReserveAsync(requestLicenseKey, entitlement, ct).ConfigureAwait(false)
+                ?? throw new InvalidOperationException(
+                    $"Build quota of {entitlement.CompilationLimit} reached. Upgrade for a higher limit.");
         }
         catch (InvalidOperationException ex)
         {
-            return new EaBuildResult(BuildStatus.BlockedQuota, ex.Message);
+            return EaBuildResult.Blocked(ex.Message, entitlement);
         }
 
-        // The lease is disposed when the method exits, after commit or cancel has had its chance
-        // to run.
-        using var _ = lease;
-        ct.ThrowIfCancellationRequested();
-
+        // The reservation is released when the method exits unless it was committed.
+        var committed = false;
         string? scratchEa = null;
         try
         {
+            ct.ThrowIfCancellationRequested();
             progress?.Report("Preparing isolated secure workspace…");
-            var ws = await _workspaces.CreateAsync(env.WorkspaceRoot!).ConfigureAwait(false);
+            // Disposing the workspace wipes the staged source and the log.
+            await using var ws = await _workspaces.CreateAsync(ct).ConfigureAwait(false);
 
             progress?.Report(
                 $"Staging {request.Artifact.Resources.Count} resource(s) " +
@@ -234,7 +238,7 @@ public sealed class BuildOrchestrator(
             foreach (var resource in request.Artifact.Resources)
             {
                 ct.ThrowIfCancellationRequested();
-                var stagedPath = ResolveSafeRelativePath(ws.WorkspaceRoot, resource.RelativePath);
+                var stagedPath = ResolveSafeRelativePath(ws.RootPath, resource.RelativePath);
                 // The path is validated before the null-content skip. A traversing path is
                 // therefore rejected even when the resource carries no bytes.
                 if (resource.Content is null) continue;
@@ -269,7 +273,7 @@ public sealed class BuildOrchestrator(
             foreach (var dep in request.Artifact.Dependencies)
             {
                 ct.ThrowIfCancellationRequested();
-                var stagedPath = ResolveSafeRelativePath(ws.WorkspaceRoot, dep.RelativePath);
+                var stagedPath = ResolveSafeRelativePath(ws.RootPath, dep.RelativePath);
                 // Missing sources are skipped silently; the compiler reports any include it cannot
                 // find.
                 if (!File.Exists(dep.AbsoluteSourcePath)) continue;
@@ -287,7 +291,7 @@ public sealed class BuildOrchestrator(
             foreach (var part in request.Artifact.SplitParts)
             {
                 ct.ThrowIfCancellationRequested();
-                var stagedPath = ResolveSafeRelativePath(ws.WorkspaceRoot, part.RelativePath);
+                var stagedPath = ResolveSafeRelativePath(ws.RootPath, part.RelativePath);
                 var text = ArtifactTextNormalizer.NormalizeForWrite(part.Text, part.Encoding);
                 // The limit is measured in UTF-8 bytes of the normalized text, even though the
                 // file is written in the part's own encoding.
@@ -307,7 +311,7 @@ public sealed class BuildOrchestrator(
             // declared it needs.
             if (request.RequiresDiagnosticArtifacts() &&
                 env.WorkspaceRoot is not null &&
-                Path.GetFullPath(ws.WorkspaceRoot).StartsWith(Path.GetFullPath(env.WorkspaceRoot), StringComparison.OrdinalIgnoreCase))
+                Path.GetFullPath(ws.RootPath).StartsWith(Path.GetFullPath(env.WorkspaceRoot), StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException(
                     "Direct DLL Debugging selected an artifact-only build, but the staging directory resolves inside the compile-owned workspace.");
@@ -315,7 +319,7 @@ public sealed class BuildOrchestrator(
             // A GUID-based name keeps each invocation's scratch EA and its EX5 distinct, so a
             // stale output cannot be mistaken for this build's.
             var scratchEaName = "__scratch_" + Guid.NewGuid().ToString("N");
-            scratchEa = Path.Combine(ws.WorkspaceRoot, scratchEaName + ".mq5");
+            scratchEa = Path.Combine(ws.RootPath, scratchEaName + ".mq5");
             await File.WriteAllTextAsync(scratchEa, request.Artifact.SourceText, ct).ConfigureAwait(false);
 
             // MQL5/Compile_EAEnhancer: a first-party, MT5-served scratch directory.
@@ -324,15 +328,16 @@ public sealed class BuildOrchestrator(
             // MQL5/Compile_EAEnhancer makes the only include root that tree's own MQL5
             // directory, where the fresh staged copy of SelnotoSafety.mqh lives.
             progress?.Report("Invoking MetaEditor compiler…");
-            var report = await _compiler.CompileAsync(env, scratchEa, ws.WorkspaceRoot, timeout: DefaultTimeout, ct: ct).ConfigureAwait(false);
+            var report = await _compiler.CompileAsync(env.MetaEditorPath!, scratchEa,
+                Path.Combine(ws.LogsDir, scratchEaName + ".log"), env.Mql5RootPath ?? "",
+                request.CompileTimeout ?? DefaultTimeout, ct).ConfigureAwait(false);
 
-            // Cleared so the outer finally does not delete a file the compiler service now owns.
-            scratchEa = null; // CompileAsync owns cleanup of the scratch ea + log.
+            // Cleared so the outer finally leaves the scratch EA to the workspace dispose.
+            scratchEa = null;
 
             if (report.TimedOut)
             {
-                return new EaBuildResult(BuildStatus.Error, "MetaEditor exceeded the 3-minute compile deadline and was terminated.",
-                    report.LogPath);
+                return Fail("MetaEditor exceeded the 3-minute compile deadline and was terminated.");
             }
 
             var log = CompileLogParser.Parse(report.LogPath);
@@ -419,11 +424,11 @@ public sealed class BuildOrchestrator(
             // before naming a cause.
             if (ex5Source is null || !File.Exists(ex5Source))
             {
-                return new EaBuildResult(BuildStatus.BlockedCompilation,
+                return Fail(
                     log.IsCleanPassConfirmed
                         ? "MetaEditor reported a clean compilation pass, but no EA output artifact (.ex5) could be located."
                         : "MetaEditor did not produce a compiled EA output artifact (.ex5).",
-                    report.LogPath);
+                    diagnostics, log.Text);
             }
 
             // MetaEditor's include mirror can emit a secondary EX5 next to the real target.
@@ -433,7 +438,7 @@ public sealed class BuildOrchestrator(
             {
                 // Case-insensitive, so a stem differing only in case still matches.
                 var stems = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-                    { request.Definition.SanitizedEaName };
+                    { request.Artifact.SuggestedOutputName };
                 foreach (var part in request.Artifact.SplitParts)
                 {
                     stems.Add(Path.GetFileNameWithoutExtension(part.RelativePath));
@@ -446,7 +451,7 @@ public sealed class BuildOrchestrator(
                 {
                     diagnostics.Add(new BuildDiagnostic("Warning",
                         "Resolved EX5 appears to be a secondary MQS compile (script/helper), refusing to publish. The MQL5 Include mirror likely redirected the import scan to the wrong compile; fall back to standard build output.",
-                        null, null, "BUILD_SECONDARY_EX5_REFUSE"));
+                        null, "BUILD_SECONDARY_EX5_REFUSE"));
                     ex5Source = null;
                 }
             }
@@ -454,9 +459,8 @@ public sealed class BuildOrchestrator(
             // Reached only when the stem check above refused the artifact.
             if (ex5Source is null)
             {
-                return new EaBuildResult(BuildStatus.BlockedCompilation,
-                    "Compiled EA output was rejected (empty, mismatched, or secondary MQS artifact).",
-                    report.LogPath, diagnostics);
+                return Fail("Compiled EA output was rejected (empty, mismatched, or secondary MQS artifact).",
+                    diagnostics, log.Text);
             }
             // Direct DLL Debugging: the EA declared it cannot safely import DLLs unless the
             // imported EX5 already lives in a real MT5 terminal runtime
@@ -474,22 +478,21 @@ public sealed class BuildOrchestrator(
                 !ex5Source.Contains(@"\MQL5\Experts\", StringComparison.OrdinalIgnoreCase));
             if (blocksDirectDll)
             {
-                return new EaBuildResult(BuildStatus.Error,
+                return Fail(
                     "Direct DLL Debugging requires the compiled EX5 to live in a writable MetaTrader 5 " +
                     "terminal resource folder (<DataPath>)) with a head Experts folder " +
                     "and an MQL5/Files diagnostics folder.",
-                    report.LogPath,
                     new[] { new BuildDiagnostic("Error",
                         "RequiresDirectDllDebugging is set but the compiled EX5 did not land in a writable terminal resource Experts folder.",
-                        null, null, "DIRECT_DLL_DEBUG_REQUIRES_TERMINAL_BINARY") });
+                        null, "DIRECT_DLL_DEBUG_REQUIRES_TERMINAL_BINARY") }, log.Text);
             }
 
             // Output path policy: prefer the configured output root, else the app-owned
             // default, and reject anything under the current-user AppData terminal profile —
             // a build must never publish into a MetaTrader profile folder.
-            var requestedOut = string.IsNullOrWhiteSpace(request.OutputDirectory)
-                ? _defaultOutputRoot
-                : request.OutputDirectory!;
+            var requestedOut = !string.IsNullOrWhiteSpace(request.PreferredOutputDirectory) ? request.PreferredOutputDirectory!
+                : !string.IsNullOrWhiteSpace(paths.Ex5OutputPath) ? paths.Ex5OutputPath
+                : _defaultOutputRoot;
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // The test is a case-insensitive prefix on the path string as given, not on a
             // normalized full path.
@@ -497,15 +500,15 @@ public sealed class BuildOrchestrator(
                 requestedOut.StartsWith(Path.Combine(appData, "MetaQuotes", "Terminal"),
                     StringComparison.OrdinalIgnoreCase))
             {
-                return new EaBuildResult(BuildStatus.Error,
+                return Fail(
                     "Output directory resolves under the MetaTrader profile; refusing to publish there. " +
                     "Choose an output folder under your documents or an app-owned directory.");
             }
             var outputDir = string.IsNullOrWhiteSpace(requestedOut) ? _defaultOutputRoot : requestedOut!;
             Directory.CreateDirectory(outputDir);
 
-            // The workspace manager picks a non-colliding file name inside the output folder.
-            var target = _workspaces.UniqueTarget(outputDir, request.Definition.SanitizedEaName);
+            // A non-colliding file name inside the output folder when the settings ask for one.
+            var target = UniqueTarget(outputDir, request.Artifact.SuggestedOutputName, paths.UniqueNameOnConflict);
 
             // Write to a unique temp file in the same folder and atomically
             // swap it over the final .ex5. A fixed '.tmp' name lets two near-
@@ -521,11 +524,13 @@ public sealed class BuildOrchestrator(
             }
             catch (Exception ex)
             {
-                // A failed publish after a good compile is reported as PartialSuccess, and the
-                // quota lease is left uncommitted.
+                // A failed publish after a good compile is reported as SucceededWithWarnings, and the
+                // quota reservation is left uncommitted.
                 try { if (File.Exists(tempTarget)) File.Delete(tempTarget); } catch { }
-                return new EaBuildResult(BuildStatus.PartialSuccess,
-                    $"Compile succeeded but publishing failed: {ex.Message}", report.LogPath, diagnostics);
+                return new EaBuildResult(BuildStatus.SucceededWithWarnings, "", "",
+                    diagnostics.Count(d => d.Severity == "Error"), diagnostics.Count(d => d.Severity == "Warning"),
+                    DateTime.UtcNow - buildStartUtc, diagnostics, false, null,
+                    $"Compile succeeded but publishing failed: {ex.Message}", entitlement.CompilationsRemaining, entitlement.Tier, log.Text);
             }
             finally
             {
@@ -535,12 +540,13 @@ public sealed class BuildOrchestrator(
             ct.ThrowIfCancellationRequested();
             // Count against the monthly quota only once the published .ex5 exists on disk.
             var artifactProduced = File.Exists(target);
-            string quotaMessage;
+            string quotaMessage = "";
             if (artifactProduced)
             {
                 try
                 {
-                    quotaMessage = await _quota.CommitLeaseAsync(lease, ct).ConfigureAwait(false);
+                    await _quota.CommitAsync(reservation, requestLicenseKey, ct).ConfigureAwait(false);
+                    committed = true;
                 }
                 catch (OperationCanceledException)
                 {
@@ -552,38 +558,52 @@ public sealed class BuildOrchestrator(
             }
             else
             {
-                await _quota.CancelLeaseAsync(lease, ct).ConfigureAwait(false);
-                quotaMessage = "Build did not produce an artifact; quota not consumed.";
+                // The reservation is released in the finally below.
+                quotaMessage = " Build did not produce an artifact; quota not consumed.";
             }
 
             return new EaBuildResult(
-                log.IsCleanPassConfirmed ? BuildStatus.Success : BuildStatus.PartialSuccess,
-                log.IsCleanPassConfirmed
-                    ? $"Build successful: {target}"
-                    : $"Build completed with compiler warnings: {target}",
-                report.LogPath,
+                log.IsCleanPassConfirmed ? BuildStatus.Succeeded : BuildStatus.SucceededWithWarnings,
+                Path.GetFileName(target),
+                target,
+                diagnostics.Count(d => d.Severity == "Error"),
+                diagnostics.Count(d => d.Severity == "Warning"),
+                DateTime.UtcNow - buildStartUtc,
                 diagnostics,
+                false,
                 null,
-                quotaMessage,
-                null,
-                entitlement);
+                (log.IsCleanPassConfirmed
+                    ? $"Build successful: {target}"
+                    : $"Build completed with compiler warnings: {target}") + quotaMessage,
+                entitlement.CompilationsRemaining - (committed ? 1 : 0),
+                entitlement.Tier,
+                log.Text);
         }
         catch (OperationCanceledException)
         {
-            if (lease.Disposed)
-            {
-                await _quota.CancelLeaseAsync(lease, ct).ConfigureAwait(false);
-            }
-            return new EaBuildResult(BuildStatus.Canceled, "Build was canceled.");
+            return EaBuildResult.Blocked("Build was canceled.", entitlement) with { Status = BuildStatus.Cancelled };
         }
         catch (Exception ex)
         {
-            return new EaBuildResult(BuildStatus.Error, ex.Message);
+            return Fail(ex.Message);
         }
         finally
         {
             try { if (scratchEa != null && File.Exists(scratchEa)) File.Delete(scratchEa); } catch { /* best-effort cleanup */ }
+            if (!committed) await _quota.ReleaseAsync(reservation, requestLicenseKey, CancellationToken.None).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// <c>name.ex5</c> in the folder; when that exists and unique names are asked for, the first free
+    /// <c>name (2).ex5</c>, <c>name (3).ex5</c>, ….
+    /// </summary>
+    private static string UniqueTarget(string outputDir, string name, bool uniqueOnConflict)
+    {
+        var target = Path.Combine(outputDir, name + ".ex5");
+        for (var n = 2; uniqueOnConflict && File.Exists(target); n++)
+            target = Path.Combine(outputDir, $"{name} ({n}).ex5");
+        return target;
     }
 
     /// <summary>

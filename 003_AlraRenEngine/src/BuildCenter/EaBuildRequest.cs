@@ -7,4 +7,13 @@ public sealed record EaBuildRequest(
     GeneratedEaArtifact Artifact,
     bool RequestSourceExport,
     string? PreferredOutputDirectory = null,
-    TimeSpan? CompileTimeout = null);
+    TimeSpan? CompileTimeout = null)
+{
+    /// <summary>
+    /// Direct DLL Debugging: the EA imports DLLs and needs its compiled EX5 in a real terminal
+    /// runtime, so the build must not fall back to compatibility staging.
+    /// </summary>
+    public bool RequiresDirectDllDebugging { get; init; }
+
+    public bool RequiresDiagnosticArtifacts() => RequiresDirectDllDebugging;
+}

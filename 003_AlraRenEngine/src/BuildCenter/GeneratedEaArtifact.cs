@@ -1,9 +1,16 @@
+using System.Text;
+
 namespace AlraRen.Engine.BuildCenter;
 
 /// <summary>
 /// Dependency entry for source packaging.
 /// </summary>
 public sealed record BuildDependency(string RelativePath, string AbsoluteSourcePath);
+
+/// <summary>
+/// A generated MQH/MQS part staged beside the EA and written in its own encoding.
+/// </summary>
+public sealed record BuildSplitPart(string RelativePath, string Text, Encoding Encoding);
 
 /// <summary>
 /// Prepared EA source + assets used for a build request.
@@ -26,6 +33,8 @@ public sealed class GeneratedEaArtifact
     public IReadOnlyList<BuildResource> Resources { get; init; } = [];
 
     public IReadOnlyList<BuildDependency> Dependencies { get; init; } = [];
+
+    public IReadOnlyList<BuildSplitPart> SplitParts { get; init; } = [];
 
     /// <summary>Optional configuration hash.</summary>
     public string ConfigurationHash { get; init; } = string.Empty;

@@ -9,7 +9,7 @@ public interface IEntitlementService
     /// compilationsUsed is the count already spent, and trialLimitOverride, when set, takes the
     /// place of the default trial limit.
     /// </summary>
-    BuildEntitlement Resolve(LicenseValidationResult license, int compilationsUsed = 0, int? trialLimitOverride = null);
+    BuildEntitlement Resolve(LicenseValidationResult? license, int compilationsUsed = 0, int? trialLimitOverride = null);
     LicenseTier ResolveTier(LicenseValidationResult license);
 }
 

@@ -13,6 +13,10 @@ namespace AlraRen.Engine.BuildCenter;
 /// </remarks>
 public sealed class MetaEditorResolver : IMetaEditorResolver
 {
+    /// <summary>Scratch folders, relative to the MQL5 root, where a staged EA may be compiled.</summary>
+    public const string CompileScratchRelativeDir = "Compile_EAEnhancer";
+    public static readonly string LegacyCompileScratchRelativeDir = Path.Combine("Profiles", "Templates");
+
     /// <summary>
     /// Never throws: a missing editor or an unwritable workspace is reported through the flags and
     /// message of the returned status.
