@@ -203,6 +203,8 @@ public partial class MainWindow : Window
        EnsureModule(i);
        HideAccess();
        UpdateNav();
+       // The opened module is written back, so the layout save records it as the last workspace.
+       vm.SelectedModuleIndex = i;
        if (_saveEnabled)
        {
            _pending = vm;
