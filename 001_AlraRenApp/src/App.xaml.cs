@@ -204,7 +204,7 @@ public partial class App : Application
             services.AddSingleton<EaEnhancerViewModel>();
             services.AddSingleton<MainWindowViewModel>();
 
-            services.AddSingleton<IMachineFingerprintProvider, WmiMachineFingerprintProvider>();
+            services.AddSingleton<EAEnhancer.Licensing.IMachineFingerprintProvider, WmiMachineFingerprintProvider>();
             // Licensing types are built by factories because their constructors take paths and
             // settings rather than services.
             services.AddSingleton<LicenseVerifier>(_ =>
@@ -219,7 +219,7 @@ public partial class App : Application
                 sp.GetRequiredService<LicenseVerifier>(),
                 sp.GetRequiredService<EAEnhancer.Licensing.TrialManager>(),
                 sp.GetRequiredService<EAEnhancer.Licensing.CompilationUsageStore>(),
-                sp.GetRequiredService<IMachineFingerprintProvider>()));
+                sp.GetRequiredService<EAEnhancer.Licensing.IMachineFingerprintProvider>()));
             services.AddTransient<Dialogs.AboutDialog>();
             services.AddTransient<ViewModels.AboutViewModel>();
             services.AddTransient<Dialogs.LicenseDialog>();

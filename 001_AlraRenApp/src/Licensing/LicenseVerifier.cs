@@ -193,7 +193,7 @@ public sealed class LicenseVerifier
         if (payload.ExpiresUtc is { } exp && exp < now)
         {
             return new LicenseValidationResult(
-                LicenseStatus.InvalidSignature,
+                LicenseStatus.Expired,
                 payload.ExpiresUtc, payload.ExpiresUtc, now, false, 0,
                 ToFeatureSet(payload.Features),
                 $"License expired on {payload.ExpiresUtc.Value.ToLocalTime():dd MMM yyyy HH:mm}.",
