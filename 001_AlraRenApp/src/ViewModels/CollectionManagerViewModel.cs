@@ -144,7 +144,7 @@ public partial class CollectionManagerViewModel : ObservableObject
     }
 
     public Task<bool> ToggleThemeAsync(bool isLight) =>
-        _service.ToggleThemeAsync(isLight, hasEquitySeries: EquityChartSeries.Count > 0,
+        _service.ToggleThemeAsync(isLight, chartExists: EquityChartSeries.Count > 0,
             () => UpdateCharts(_currentStrategies), CancellationToken.None);
 
     public string Heading => "SELNOTO Pro Collection Manager";
@@ -246,7 +246,7 @@ public partial class CollectionManagerViewModel : ObservableObject
             var discovered = pathSnapshot.Where(File.Exists).Select(path =>
             {
                 var info = new FileInfo(path);
-                return new SelectedCollectionFile(info.FullName, info.Name, info.Length, IsEnabled: true);
+                return new SelectedCollectionFile(info.FullName, info.Name, info.Length, enabled: true);
             }).ToArray();
             return _service.AddFiles(selected, discovered);
         });
@@ -1419,7 +1419,7 @@ public partial class CollectionManagerViewModel : ObservableObject
         // Rows prepared by the projection are already filtered, so the strategies list is used as
         // it is; otherwise the search text is applied here.
         var filtered = preparedRows is null ? _service.FilterTable(strategies, SearchText) : strategies;
-        var rows = preparedRows ?? _service.RenderTablePage(filtered, visibleRows: 200);
+        var rows = preparedRows ?? _service.RenderTablePage(filtered, cap: 200);
         foreach (var row in rows)
         {
             // Row.Index starts at 1 and points into the filtered list, so 1 is subtracted to read
@@ -1448,7 +1448,7 @@ public partial class CollectionManagerViewModel : ObservableObject
         }
 
         var filtered = _service.FilterTable(_currentStrategies, SearchText);
-        var rows = _service.RenderTablePage(filtered, visibleRows: 200);
+        var rows = _service.RenderTablePage(filtered, cap: 200);
         Strategies.Clear();
         foreach (var row in rows)
         {

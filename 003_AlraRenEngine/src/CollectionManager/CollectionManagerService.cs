@@ -972,7 +972,7 @@ public sealed class CollectionManagerService
         var obj = JsonNode.Parse(payload) as JsonObject ?? new JsonObject();
 
         // The exported file uses the key "dupIndicatorFilter" rather than the serialized property
-        // name. Import relies on case-insensitive binding and does not map this key back.
+        // name; ImportPreset maps it back.
         if (obj.TryGetPropertyValue("duplicateIndicatorFilter", out var filterValue))
         {
             obj["dupIndicatorFilter"] = filterValue?.DeepClone();
@@ -999,6 +999,11 @@ public sealed class CollectionManagerService
             if (missing.Length != 0)
             {
                 return PresetImportResult.Invalid("Invalid preset file — missing: " + string.Join(", ", missing));
+            }
+
+            if (obj.Remove("dupIndicatorFilter", out var dupIndicatorFilter))
+            {
+                obj["duplicateIndicatorFilter"] = dupIndicatorFilter;
             }
 
             var parsed = JsonSerializer.Deserialize<CollectionPreset>(obj, new JsonSerializerOptions(PrettyJsonOptions)
