@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace AlraRen.App.Views;
+
+public partial class BuildCenterPanelView : UserControl
+{
+    public BuildCenterPanelView()
+    {
+        InitializeComponent();
+    }
+}
