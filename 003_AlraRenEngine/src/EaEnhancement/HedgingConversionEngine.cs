@@ -70,7 +70,7 @@ public sealed class HedgingConversionEngine
 
         Apply(options.MagicNumber is not null, c => SetMagicNumber(c, options.MagicNumber!.Value));
         Apply(options.FixTicketType, FixTicketType);
-        Apply(options.FixAggregate, c => SelectOwnPosition(c, AggregateSig, "SetAggregatePosition: magic-filtered position loop (HEDGING FIX)"));
+        Apply(options.FixAggregate, c => Step(c, SelectOwnPosition(c, AggregateSig), "patched", "SetAggregatePosition: magic-filtered position loop (HEDGING FIX)"));
         Apply(options.FixManageOrder, FixManageOrder);
         Apply(options.FixAddReduce, FixAddReduce);
         Apply(options.FixFloat, FixFloat);
@@ -124,17 +124,16 @@ public sealed class HedgingConversionEngine
     }
 
     /// <summary>Replaces the blind PositionSelect(_Symbol) in one ActionTrade method by the magic-filtered helper.</summary>
-    private static HedgingStepResult SelectOwnPosition(string code, string signature, string description)
+    private static string SelectOwnPosition(string code, string signature)
     {
         var magic = MagicExpression(code);
         var text = InBody(code, signature, body => Regex.Replace(body, BlindSelect, "HedgeSelectOwnPosition(_Symbol," + magic + ")"));
-        if (text != code) text = EnsureHelper(text, SelectHelperSig, SelectHelper);
-        return Step(code, text, "patched", description);
+        return text == code ? code : EnsureHelper(text, SelectHelperSig, SelectHelper);
     }
 
     private static HedgingStepResult FixManageOrder(string code)
     {
-        var text = SelectOwnPosition(code, ManageOrderSig, string.Empty).Text;
+        var text = SelectOwnPosition(code, ManageOrderSig);
         var magic = MagicExpression(text);
         text = InBody(text, ManageOrderSig, body => Regex.IsMatch(body, @"request\.magic\s*=") ? body
             : new Regex(@"^([ \t]*)request\.symbol\s*=[^;\n]*;[^\n]*\n", RegexOptions.Multiline).Replace(body, "$0$1request.magic        = " + magic + ";\n", 1));
