@@ -26,6 +26,7 @@ public class HedgingTests
         var findings = new HedgeBasketService().HAnalyzeFile(code).Select(f => f.Msg).ToArray();
         Assert.DoesNotContain("Float equality", findings);
         Assert.DoesNotContain("DetectPositionClosing reads stale position.Profit", findings);
+        Assert.DoesNotContain("Ticket type long/int", findings);
         Assert.Single(Regex.Matches(code, @"bool HedgeSelectOwnPosition\("));
         Assert.Equal(code.Count(c => c == '{'), code.Count(c => c == '}'));
     }

@@ -47,7 +47,7 @@ public sealed class HedgeBasketService
             issues.Add(("warn", "Float equality", "Will be replaced with epsilon-safe MathAbs."));
         if (code.Contains("SetAggregatePosition", StringComparison.Ordinal)) issues.Add(("danger", "SetAggregatePosition (netting-only)", "Will be replaced with hedging-safe version."));
         if (code.Contains("ManageOrderSend", StringComparison.Ordinal)) issues.Add(("info", "ManageOrderSend found", "Will be patched for hedging add/reduce."));
-        if (Regex.IsMatch(code, @"(long|int)\s+Ticket\s*;")) issues.Add(("info", "Ticket type long/int", "Will be changed to ulong."));
+        if (Regex.IsMatch(code, @"\b(long|int)\s+Ticket\s*;")) issues.Add(("info", "Ticket type long/int", "Will be changed to ulong."));
         if (Regex.IsMatch(code, @"double\s+oldProfit\s*=\s*position\.Profit\s*;")) issues.Add(("warn", "DetectPositionClosing reads stale position.Profit", "Will be patched to read realized P&L from trade history."));
         // An empty issue list is never returned; callers always get at least one informational
         // row.
