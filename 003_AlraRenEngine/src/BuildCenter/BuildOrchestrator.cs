@@ -199,8 +199,9 @@ public sealed class BuildOrchestrator(
             // an exception. Quota failures that surface as InvalidOperationException become Blocked
             // instead of Failed.
             reservation = await _quota.TryReserveAsync(requestLicenseKey, entitlement, ct).ConfigureAwait(false)
-                ?? throw new InvalidOperationException(
-                    $"Build quota of {entitlement.CompilationLimit} reached. Upgrade for a higher limit.");
+                ?? throw new InvalidOperationException(entitlement.CanCompile
+                    ? $"Build quota of {entitlement.CompilationLimit} reached. Upgrade for a higher limit."
+                    : entitlement.Message);
         }
         catch (InvalidOperationException ex)
         {
