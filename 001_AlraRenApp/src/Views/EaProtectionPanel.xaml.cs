@@ -96,8 +96,10 @@ public partial class EaProtectionPanel : UserControl
             vm.ProtectionPassphrase = ProtectionPassphraseTextBox.Text;
         }
 
-        // Keeps the masked box equal to the plain-text box so both views show the same passphrase.
-        ProtectionPasswordBox.Password = ProtectionPassphraseTextBox.Text;
+        // Keeps the masked box equal to the plain-text box so both views show the same passphrase;
+        // an equal value is not written back, which would move the caret of the box being typed in.
+        if (ProtectionPasswordBox.Password != ProtectionPassphraseTextBox.Text)
+            ProtectionPasswordBox.Password = ProtectionPassphraseTextBox.Text;
     }
 
     private void ExpandAllCards_Click(object sender, RoutedEventArgs e)
