@@ -9,61 +9,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using AlraRen.App.Licensing;
-using AlraRen.Engine.CodeInjector;
 using AlraRen.Engine.EaEnhancement;
 using EAEnhancer.Licensing;
-using SkiaSharp;
 
 namespace AlraRen.App.ViewModels;
 
 public partial class EaEnhancerViewModel : ObservableObject
 {
     [ObservableProperty]
-    private bool _hopt1;
-
-    [ObservableProperty]
-    private bool _hopt2;
-
-    [ObservableProperty]
-    private bool _hopt3;
-
-    [ObservableProperty]
-    private bool _hopt4;
-
-    [ObservableProperty]
-    private bool _hopt5;
-
-    [ObservableProperty]
-    private bool _hopt6;
-
-    [ObservableProperty]
-    private bool _hopt7;
-
-    [ObservableProperty]
-    private string _hedgeSourceText = string.Empty;
-
-    [ObservableProperty]
     private string _hedgeOutputText = string.Empty;
 
     [ObservableProperty]
-    private bool _hasHedgeOutput;
-
-    [ObservableProperty]
-    private bool _hedgeOutputVisible;
-
-    [ObservableProperty]
-    private bool _isBusy;
-
-    [ObservableProperty]
     private string _operationStatus = "Ready";
-
-    [ObservableProperty]
-    private int _operationProgress = 100;
-
-    private CancellationTokenSource? _operationCts;
-
-    [ObservableProperty]
-    private string _bulkSuffix = "_Hedged";
 
     [ObservableProperty]
     private BulkFileItem? _selectedBulkFile;
@@ -81,73 +38,7 @@ public partial class EaEnhancerViewModel : ObservableObject
     private string _bulkPreviewOutput = "// No preview yet.";
 
     [ObservableProperty]
-    private bool _hasInjectorOutput;
-
-    [ObservableProperty]
-    private bool _injectorOutputVisible;
-
-    [ObservableProperty]
-    private bool _mmEnable;
-
-    [ObservableProperty]
-    private int _mmMethod = 1;
-
-    [ObservableProperty]
-    private double _mmFixedSize = 0.01;
-
-    [ObservableProperty]
-    private double _mmRiskPctEquity = 1;
-
-    [ObservableProperty]
-    private int _mmSlPtsEquity = 1000;
-
-    [ObservableProperty]
-    private double _mmRiskPctBalance = 5;
-
-    [ObservableProperty]
-    private int _mmSlPtsBalance = 5000;
-
-    [ObservableProperty]
-    private double _mmBaseEquity = 100_000;
-
-    [ObservableProperty]
-    private double _mmBaseLotSize = 0.01;
-
-    [ObservableProperty]
-    private int _mmPropMode;
-
-    [ObservableProperty]
-    private double _mmMinLots = 0.01;
-
-    [ObservableProperty]
-    private double _mmMaxLots = 50;
-
-    [ObservableProperty]
-    private double _mmLotsIfNoMm = 0.01;
-
-    [ObservableProperty]
-    private int _mmDecimals = 2;
-
-    [ObservableProperty]
-    private double _mmMartLotsStart = 0.02;
-
-    [ObservableProperty]
-    private double _mmMartMultiplier = 2;
-
-    [ObservableProperty]
-    private double _mmMartMaxRiskReset = 2000;
-
-    [ObservableProperty]
-    private int _mmMartMaxSteps = 5;
-
-    [ObservableProperty]
-    private int _mmMartSlPtsFallback = 5000;
-
-    [ObservableProperty]
     private bool _confirmTradeInjection;
-
-    [ObservableProperty]
-    private string _mmDescMode = "Rich";
 
     [ObservableProperty]
     private string _mmDescPreview = string.Empty;
@@ -164,81 +55,6 @@ public partial class EaEnhancerViewModel : ObservableObject
 
     [ObservableProperty]
     private string _injectorOutputText = string.Empty;
-
-    [ObservableProperty]
-    private int _protectionPassphraseStrength;
-
-    [ObservableProperty]
-    private string _protectionPassphraseStrengthLevel = "—";
-
-    [ObservableProperty]
-    private bool _protectionPassphraseVisible;
-
-    [ObservableProperty]
-    private string _protectionPassphrase = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionAccount = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionEaName = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionBroker = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionServer = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionLicenseType = string.Empty;
-
-    [ObservableProperty]
-    private DateTime _protectionExpiry = DateTime.Today.AddDays(30);
-
-    [ObservableProperty]
-    private string _protectionCustomer = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionEmail = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionVariableName = "SelnotoProtectionKey";
-
-    [ObservableProperty]
-    private bool _protectionIdentityLoaded;
-
-    [ObservableProperty]
-    private ObservableCollection<ProtectionRecord> _protectionLedger = [];
-
-    [ObservableProperty]
-    private string _protectionLedgerSearch = string.Empty;
-
-    [ObservableProperty]
-    private string _protectionLedgerStatusFilter = "All";
-
-    [ObservableProperty]
-    private string _protectionWatermarkQuery = string.Empty;
-
-    [ObservableProperty]
-    private ProtectionRecord? _protectionWatermarkResult;
-
-    [ObservableProperty]
-    private string _protectionRenewalExpiry;
-
-    [ObservableProperty]
-    private string _protectionRenewalLicenseType;
-
-    [ObservableProperty]
-    private string _protectionRenewalNote;
-
-    [ObservableProperty]
-    private string _protectionRenewalCode;
-
-    [ObservableProperty]
-    private string _protectionRenewalRecordId;
-
-    [ObservableProperty]
-    private string _mmOutputName;
 
     /// <summary>
     /// A fresh token source is created each time IsBusy turns true and disposed when it turns
@@ -462,4 +278,124 @@ public partial class EaEnhancerViewModel : ObservableObject
     partial void OnProtectionCustomerChanged(string value) => InvalidateGeneratedProtectionCode();
     partial void OnProtectionEmailChanged(string value) => InvalidateGeneratedProtectionCode();
     partial void OnProtectionVariableNameChanged(string value) => InvalidateGeneratedProtectionCode();
+
+    /// <summary>
+    /// These commands take their CanExecute from the file and recognition flags, so they must be
+    /// re-queried whenever either flag changes.
+    /// </summary>
+    partial void OnHasProtectionFileChanged(bool value)
+    {
+        GenerateProtectionPreviewCommand.NotifyCanExecuteChanged();
+        InjectProtectionCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnIsProtectionSourceRecognizedChanged(bool value)
+    {
+        GenerateProtectionPreviewCommand.NotifyCanExecuteChanged();
+        InjectProtectionCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// Every change to HasProtectionOutput, in either direction, collapses the output pane. The
+    /// dependent display properties and commands are then refreshed.
+    /// </summary>
+    partial void OnHasProtectionOutputChanged(bool value)
+    {
+        ProtectionOutputVisible = false;
+        OnPropertyChanged(nameof(ShowProtectionSourceOutput));
+        OnPropertyChanged(nameof(ShowProtectionOutputCode));
+        OnPropertyChanged(nameof(ProtectionOutputToggleLabel));
+        SaveProtectionOutputCommand.NotifyCanExecuteChanged();
+        CopyProtectionOutputCommand.NotifyCanExecuteChanged();
+        ToggleProtectionOutputCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnProtectionPreviewVisibleChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ShowProtectionPreviewPane));
+        OnPropertyChanged(nameof(ProtectionPreviewToggleLabel));
+    }
+
+    /// <summary>
+    /// Both the pane visibility and HasProtectionPreview depend on the preview text, so they are
+    /// raised together with the command state.
+    /// </summary>
+    partial void OnProtectionPreviewChanged(string value)
+    {
+        OnPropertyChanged(nameof(ShowProtectionPreviewPane));
+        OnPropertyChanged(nameof(HasProtectionPreview));
+        CopyProtectionPreviewCommand.NotifyCanExecuteChanged();
+        ToggleProtectionPreviewCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnProtectionOutputVisibleChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ShowProtectionOutputCode));
+        OnPropertyChanged(nameof(ProtectionOutputToggleLabel));
+    }
+
+    partial void OnProtectionLedgerSearchChanged(string value)
+    {
+        RefreshProtectionLedgerView();
+    }
+
+    partial void OnProtectionLedgerStatusFilterChanged(string value)
+    {
+        RefreshProtectionLedgerView();
+    }
+
+    /// <summary>
+    /// Any edit to the expiry text while a renewal code is pending discards that code. This
+    /// prevents a code shown for one expiry from being kept against another.
+    /// </summary>
+    partial void OnProtectionRenewalExpiryChanged(string value)
+    {
+        if (_pendingRenewalRecord is null)
+        {
+            return;
+        }
+
+        ProtectionRenewalCode = string.Empty;
+        _pendingRenewalRecord = null;
+        OnPropertyChanged(nameof(HasRenewalCode));
+    }
+
+    partial void OnProtectionRenewalLicenseTypeChanged(string value)
+    {
+        // The renewal record is looked up by Id with an ordinal comparison. When the record is
+        // missing or the licence type is blank, the expiry and the pending code are left
+        // untouched.
+        ProtectionRecord? record = ProtectionLedger.FirstOrDefault(r => string.Equals(r.Id, ProtectionRenewalRecordId, StringComparison.Ordinal));
+        if (record is null || string.IsNullOrWhiteSpace(value))
+        {
+            return;
+        }
+
+        // Changing the licence type recomputes the expiry from the record's stored expiry
+        // timestamp. Setting ProtectionRenewalExpiry here also runs
+        // OnProtectionRenewalExpiryChanged, which clears any pending code before the lines below
+        // clear it again.
+        ProtectionRenewalExpiry = _protection.ProtRenewalAutoExpiry(value, FromUnixSeconds(record.ExpiryTimestamp)).Trim();
+        ProtectionRenewalCode = string.Empty;
+        _pendingRenewalRecord = null;
+        OnPropertyChanged(nameof(HasRenewalCode));
+    }
+
+    partial void OnMmOutputNameChanged(string value)
+    {
+        NotifyInjectorOptionChanged();
+    }
+
+    /// <summary>
+    /// Cancelling requires both the busy state and a live cancellation source.
+    /// </summary>
+    private bool CanCancelOperation() => IsBusy && _operationCts is not null;
+
+    [RelayCommand(CanExecute = nameof(CanCancelOperation))]
+    private void CancelOperation()
+    {
+        // Cancel signals the token; the running operation observes it and clears the busy state itself.
+        _operationCts?.Cancel();
+        StatusMessage = "Operation cancelled.";
+    }
 }

@@ -13,11 +13,11 @@ public partial class EaEnhancerViewModel : ObservableObject
     /// HasBuildDetails is true, so the general command can land on the same hint as
     /// ViewBuildDetails.
     /// </summary>
-    [RelayCommand] private void OpenBuildCenter() => _handoffBus?.Publish(new HandoffPayload { TargetModule = WorkspaceModule.BuildCenter, Kind = HandoffKind.NavigateToView, SourceModuleName = Heading, StatusHint = HasBuildDetails ? "Build details" : "Build Center" });
+    [RelayCommand] private void OpenBuildCenter() => _handoffBus?.Publish(new HandoffPayload { TargetModule = WorkspaceModule.BuildCenter, Kind = HandoffKind.OpenBuildCenter, SourceModuleName = Heading, StatusHint = HasBuildDetails ? "Build details" : "Build Center" });
     private bool CanViewBuildDetails() => HasBuildDetails;
     /// <summary>
     /// Enabled only while HasBuildDetails is true. The button state refreshes only when the
     /// generated command's CanExecuteChanged is raised.
     /// </summary>
-    [RelayCommand(CanExecute = nameof(CanViewBuildDetails))] private void ViewBuildDetails() => _handoffBus?.Publish(new HandoffPayload { TargetModule = WorkspaceModule.BuildCenter, Kind = HandoffKind.NavigateToView, SourceModuleName = Heading, StatusHint = "Build details" });
+    [RelayCommand(CanExecute = nameof(CanViewBuildDetails))] private void ViewBuildDetails() => _handoffBus?.Publish(new HandoffPayload { TargetModule = WorkspaceModule.BuildCenter, Kind = HandoffKind.OpenBuildCenter, SourceModuleName = Heading, StatusHint = "Build details" });
 }

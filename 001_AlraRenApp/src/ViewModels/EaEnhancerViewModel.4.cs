@@ -11,19 +11,9 @@ using System.Windows;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using AlraRen.App.Multiplayer;
-using AlraRen.App.Professional;
 using AlraRen.Engine.EaEnhancement;
 using AlraRen.Engine.Shared;
-using LiveChartsCore;
-using LiveChartsCore.Defaults;
-using LiveChartsCore.Kernel;
-using LiveChartsCore.Kernel.Sketches;
-using LiveChartsCore.SkiaSharpView;
-using LiveChartsCore.SkiaSharpView.Painting;
-using LiveChartsCore.SkiaSharpView.SKCharts;
 using Microsoft.Win32;
-using SkiaSharp;
 
 namespace AlraRen.App.ViewModels;
 
@@ -129,6 +119,8 @@ public partial class EaEnhancerViewModel : ObservableObject
     /// All ordering checks in this method rely on generation counters captured before the
     /// background work and compared after every await.
     /// </summary>
+    private bool CanInjectMm() => HasInjectorFile && IsInjectorSourceRecognized && !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanInjectMm))]
     private async Task InjectMm()
     {
@@ -256,9 +248,9 @@ public partial class EaEnhancerViewModel : ObservableObject
             // When source export is not allowed, only the compiled result exists, so no line count
             // is shown.
             InjectorLines = CanExportSource ? $"{CountLines(dimensionResult.Code):N0} lines" : "EX5 only";
-            if (!publish.Success)
+            if (!publish.Ok)
             {
-                StatusMessage = publish.Status;
+                StatusMessage = publish.Message;
                 return;
             }
             InjectorChangeLog.Clear();
@@ -271,7 +263,7 @@ public partial class EaEnhancerViewModel : ObservableObject
             foreach (string diagnostic in dimensionResult.Diagnostics)
                 if (!string.IsNullOrWhiteSpace(diagnostic) && !InjectorChangeLog.Contains(diagnostic))
                     InjectorChangeLog.Add($"[dimension] {diagnostic}");
-            StatusMessage = publish.Status;
+            StatusMessage = publish.Message;
         }
         catch (OperationCanceledException) { StatusMessage = "Operation canceled. The last valid output was preserved."; }
         catch (Exception ex)
@@ -512,6 +504,8 @@ public partial class EaEnhancerViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(PortfolioOutputFileName))
             PortfolioMerge.OutputFileName = PortfolioOutputFileName;
     }
+
+    private bool CanMergePortfolio() => !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanMergePortfolio))]
     private async Task MergePortfolio()

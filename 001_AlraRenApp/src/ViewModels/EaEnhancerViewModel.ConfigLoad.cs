@@ -279,6 +279,17 @@ public partial class EaEnhancerViewModel
         return d.ToDictionary(k => k.Key, k => JsonSerializer.SerializeToElement(k.Value, _jsonOptions), StringComparer.Ordinal);
     }
 
+    /// <summary>Turns a saved JSON value into the plain value the enhancement snapshots take.</summary>
+    private static object? ConvertJsonValue(JsonElement value) => value.ValueKind switch
+    {
+        JsonValueKind.True => true,
+        JsonValueKind.False => false,
+        JsonValueKind.Number => value.TryGetInt32(out int number) ? number : value.GetDouble(),
+        JsonValueKind.String => value.GetString(),
+        JsonValueKind.Null or JsonValueKind.Undefined => null,
+        _ => value.GetRawText(),
+    };
+
     private void ApplyFullConfig(EaEnhancerConfigFile config)
     {
         // Tabs are applied in map order. Each ApplyDictionary call reads keys from every section,

@@ -135,6 +135,8 @@ public partial class EaEnhancerViewModel
         ApplyPastedHedgeRecognition(HedgeSourceText, _selnotoRecognizer.Analyze(HedgeSourceText));
     }
 
+    private bool CanConvertHedge() => HedgeSingleMode && IsHedgeSourceRecognized && !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanConvertHedge))]
     private async Task ConvertHedge()
     {
@@ -238,6 +240,8 @@ public partial class EaEnhancerViewModel
             IsBusy = false;
         }
     }
+
+    private bool CanProcessBulk() => !HedgeSingleMode && BulkFiles.Count > 0 && !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanProcessBulk))]
     private async Task ProcessBulkAsync()
@@ -362,6 +366,8 @@ public partial class EaEnhancerViewModel
             ProcessBulkCommand.NotifyCanExecuteChanged();
         }
     }
+
+    private bool CanExportBulkZip() => CanExportSource && HasBulkOutput && _bulkOutputs.Count > 0 && !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanExportBulkZip))]
     private async Task ExportBulkZipAsync()
@@ -543,18 +549,18 @@ public partial class EaEnhancerViewModel
             var artifact = Engine.BuildCenter.GeneratedEaArtifact.FromSource(
                 Engine.BuildCenter.EaSourceKind.PortfolioMerge, handoff.Source, outputName);
             var result = await _buildService.BuildAsync(
-                    new Engine.BuildCenter.EaBuildRequest(artifact),
+                    new Engine.BuildCenter.EaBuildRequest(artifact, false),
                     _licenseManager?.Result,
                     _licenseManager?.StoredLicenseKey,
-                    cancellationToken: PortfolioMerge.CompileOnlyOperationToken)
+                    ct: PortfolioMerge.CompileOnlyOperationToken)
                 .ConfigureAwait(true);
             HasBuildDetails = true;
             _buildSession?.Record(result, "Portfolio Builder");
             ViewBuildDetailsCommand.NotifyCanExecuteChanged();
             // Mt5Unavailable is reported as success here along with Compiled, and the build
             // message gives the details.
-            PortfolioMerge.Status = result.Status is Engine.BuildCenter.BuildStatus.Compiled
-                or Engine.BuildCenter.BuildStatus.Mt5Unavailable
+            PortfolioMerge.Status = result.Status is Engine.BuildCenter.BuildStatus.Succeeded
+                or Engine.BuildCenter.BuildStatus.SucceededWithWarnings
                     ? "Portfolio compiled to EX5. Source remains protected. " + result.Message
                     : "Portfolio EX5 build failed: " + result.Message;
         }

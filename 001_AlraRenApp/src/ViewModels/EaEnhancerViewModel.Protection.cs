@@ -179,7 +179,7 @@ public partial class EaEnhancerViewModel
             return;
         }
 
-        if (!this.ValidateProtectionInputs(allowExpiry: false))
+        if (!this.ValidateProtectionInputs(forInjection: false))
         {
             return;
         }

@@ -202,6 +202,8 @@ public partial class EaEnhancerViewModel
     /// <summary>
     /// Runs the most recently generated EA source through the protection pipeline.
     /// </summary>
+    private bool CanGenerateAndProtectEa() => HasInternalGeneratedProtectionSource && !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanGenerateAndProtectEa))]
     private async Task GenerateAndProtectEaAsync()
     {
@@ -225,6 +227,8 @@ public partial class EaEnhancerViewModel
     /// Protects the EA generated in whichever module is active (Hedge, Portfolio, or
     /// Injector) using the protection settings configured in the Protection tab.
     /// </summary>
+    private bool CanProtectGeneratedEa() => HasInternalGeneratedProtectionSource && ProtectionIdentityLoaded && !IsBusy;
+
     [RelayCommand(CanExecute = nameof(CanProtectGeneratedEa))]
     private async Task ProtectGeneratedEaAsync()
     {
@@ -253,6 +257,8 @@ public partial class EaEnhancerViewModel
         var fileName = string.IsNullOrWhiteSpace(ProtectionFileName) ? "SELNOTO-Protected-EA.mq5" : ProtectionFileName;
         await InjectProtectionSourceAsync(sourceToProtect, fileName);
     }
+
+    private bool CanExportProtectedSource() => ShowProtectionSourceOutput && !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanExportProtectedSource))]
     private async Task SaveProtectionOutput()
@@ -285,6 +291,8 @@ public partial class EaEnhancerViewModel
     private bool CanToggleProtectionOutput() => CanExportSource && HasProtectionOutput && !IsBusy;
     [RelayCommand(CanExecute = nameof(CanToggleProtectionOutput))]
     private void ToggleProtectionOutput() => ProtectionOutputVisible = !ProtectionOutputVisible;
+
+    private bool CanCopyProtectionPreview() => HasProtectionPreview && !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanCopyProtectionPreview))]
     private void ToggleProtectionPreview()

@@ -5,11 +5,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlraRen.Engine.BuildCenter;
 using AlraRen.Engine.EaEnhancement;
-using AlraRen.Engine.Integrations;
 using AlraRen.Engine.Shared;
 using Microsoft.Win32;
-using LiveChartsCore.SkiaSharpView;
-using SkiaSharp;
 
 namespace AlraRen.App.ViewModels;
 
@@ -17,16 +14,16 @@ namespace AlraRen.App.ViewModels;
 public partial class EaEnhancerViewModel : ObservableObject
 {
     /// <summary>
-    /// Engine services are created here rather than injected; only the licence, build, handoff and
-    /// session services arrive from outside.
+    /// Engine services, like the licence, build, handoff and session services, arrive through the
+    /// constructor.
     /// </summary>
-    private readonly EaEnhancementPipeline _pipeline = new();
-    private readonly MoneyManagementInjector _mmInjector = new();
-    private readonly MetadataService _metadata = new();
-    private readonly PortfolioMergeService _portfolio = new();
-    private readonly ProtectionService _protection = new();
-    private readonly IConfigPersistence _configPersistence = new ConfigPersistenceService();
-    private readonly DashboardInjector _dashboard = new();
+    private readonly EaEnhancementPipeline _pipeline;
+    private readonly MoneyManagementInjector _mmInjector;
+    private readonly MetadataService _metadata;
+    private readonly PortfolioMergeService _portfolio;
+    private readonly ProtectionService _protection;
+    private readonly IConfigPersistence _configPersistence;
+    private readonly DashboardInjector _dashboard;
     private readonly Services.LicenseManager _licenseManager;
     private readonly AlraRen.Engine.BuildCenter.IEaBuildService _buildService;
     private readonly IWorkspaceHandoffBus _handoffBus;
@@ -38,7 +35,7 @@ public partial class EaEnhancerViewModel : ObservableObject
     /// </summary>
     private string? _lastInternalProtectionGeneratedSource;
     public PortfolioMergeViewModel InjectorEnhancements { get; }
-    public PortfolioMergeViewModel PortfolioMerge { get; } = new();
+    public PortfolioMergeViewModel PortfolioMerge { get; }
     public ReadOnlyObservableCollection<BulkOutputItem> BulkOutputs { get; }
 
     [ObservableProperty]
@@ -210,4 +207,108 @@ public partial class EaEnhancerViewModel : ObservableObject
         ?? new AlraRen.Engine.BuildCenter.EntitlementService().Resolve(_licenseManager?.Result);
 
     public bool CanExportSource => CurrentBuildEntitlement.CanExportSource;
+
+    /// <summary>
+    /// The licence gate of every EA Enhancer action: it passes only while the current entitlement
+    /// allows enhancement, otherwise the status line names the blocked action.
+    /// </summary>
+    private bool EnsureLicensedAction(string action)
+    {
+        var entitlement = CurrentBuildEntitlement;
+        if (entitlement.CanEnhance) return true;
+        StatusMessage = $"{action} is not available: {entitlement.Message}";
+        return false;
+    }
+
+    private bool EnsureSourceExportAllowed(string action)
+    {
+        if (CanExportSource) return true;
+        StatusMessage = $"{action} is blocked: this license delivers compiled EX5 only.";
+        return false;
+    }
+
+    /// <summary>A load is current while no newer load of its panel started and its token is live.</summary>
+    private static bool IsCurrent(long generation, long currentGeneration, CancellationToken token) =>
+        generation == currentGeneration && !token.IsCancellationRequested;
+
+    /// <summary>
+    /// Reads one .mq5 file within the pasted-source size limit. A path that is not an .mq5 file
+    /// returns the rejection message in Source.
+    /// </summary>
+    private static async Task<(bool Exists, bool IsMq5, string Source, string Name, long Length)> ReadSingleMq5Async(
+        string path, string rejectMessage, CancellationToken token)
+    {
+        if (!File.Exists(path)) return (false, false, string.Empty, string.Empty, 0);
+        string name = Path.GetFileName(path);
+        if (!string.Equals(Path.GetExtension(path), ".mq5", StringComparison.OrdinalIgnoreCase))
+            return (true, false, rejectMessage, name, 0);
+        string source = await BoundedFileReader.ReadAllTextAsync(path, MaxPastedSourceUtf8Bytes, token).ConfigureAwait(true);
+        return (true, true, source, name, new FileInfo(path).Length);
+    }
+
+    /// <summary>
+    /// The one bridge from every tool to the EX5 build. Source-entitled licences see the generated
+    /// source (and with forceServerCompile also get it compiled); EX5-only licences never see it:
+    /// it is compiled through the build service and recorded in the Build Center session.
+    /// applyProtectedOutputState keeps the generated source for EA Protection ("Protect generated EA");
+    /// without mayAlreadyBeVisibleOnFailure a failed build leaves no output behind.
+    /// </summary>
+    private async Task<(bool Ok, string Message, string? OutputPath)> PublishThroughBuildCenterAsync(
+        string code,
+        string outputName,
+        Action<string> setOutput,
+        Action<bool> setHasOutput,
+        CancellationToken token,
+        bool forceServerCompile = false,
+        bool applyProtectedOutputState = true,
+        bool mayAlreadyBeVisibleOnFailure = true)
+    {
+        bool showSource = CanExportSource;
+        setOutput(showSource ? code : string.Empty);
+        setHasOutput(showSource);
+        if (applyProtectedOutputState)
+        {
+            _lastInternalProtectionGeneratedSource = code;
+            ProtectGeneratedEaCommand.NotifyCanExecuteChanged();
+            GenerateAndProtectEaCommand.NotifyCanExecuteChanged();
+        }
+        if (showSource && !forceServerCompile)
+            return (true, $"Generated {outputName}.", null);
+
+        (bool Ok, string Message, string? OutputPath) outcome;
+        if (_buildService is null || _licenseManager is null)
+        {
+            outcome = (false, "Build Center is unavailable; no source was exposed or saved.", null);
+        }
+        else
+        {
+            var artifact = GeneratedEaArtifact.FromSource(EaSourceKind.Selnoto, code, Path.GetFileNameWithoutExtension(outputName));
+            var result = await _buildService.BuildAsync(
+                new EaBuildRequest(artifact, showSource), _licenseManager.Result, _licenseManager.StoredLicenseKey, ct: token).ConfigureAwait(true);
+            HasBuildDetails = true;
+            _buildSession?.Record(result, "EA Enhancer");
+            ViewBuildDetailsCommand.NotifyCanExecuteChanged();
+            outcome = result.Status is BuildStatus.Succeeded or BuildStatus.SucceededWithWarnings
+                ? (true, $"{outputName} compiled to EX5. {result.Message}", result.OutputPath)
+                : (false, $"EX5 build failed: {result.Message}", null);
+        }
+        if (!outcome.Ok && !mayAlreadyBeVisibleOnFailure)
+        {
+            setOutput(string.Empty);
+            setHasOutput(false);
+        }
+        else if (!showSource)
+        {
+            setHasOutput(outcome.Ok);
+        }
+        return outcome;
+    }
+
+    /// <summary>Losing source entitlement removes every generated source the view could still show.</summary>
+    private void ClearUserVisibleSourceOnEntitlementLoss()
+    {
+        HedgeOutput = InjectorOutput = PortfolioOutput = BulkOutputSummary = string.Empty;
+        HasHedgeOutput = HasInjectorOutput = HasPortfolioOutput = HasBulkOutput = false;
+        _bulkOutputs.Clear();
+    }
 }

@@ -18,68 +18,73 @@ public partial class EaEnhancerViewModel
     // --- Local EA Protection Engine ---
     // ===================================================
 
-    private readonly ProtectionService _protection = new ProtectionService();
-    private string _protectionSource = string.Empty;
-    private string? _lastInternalProtectionGeneratedSource;
-    private CancellationTokenSource? _operationCts;
-    private long _protectionImportGeneration;
-    private CancellationTokenSource? _protectionImportCts;
-    private int _protectionLedgerWriteInProgress;
-    private readonly EaEnhancementState _protectionState;
-    private long _protectionSourceGeneration;
-    private long _protectionInputsGeneration;
-    private bool _protectionProcessing;
-    private readonly SelnotoMql5EaRecognizer _selnotoRecognizer = new SelnotoMql5EaRecognizer();
-
-    // Display-only working variables used by the PROTECTION view.
-    public bool CanExportSource => _trialAccess.CanExportSource;
-    public bool ShowProtectionSourceOutput => CanExportSource && !string.IsNullOrEmpty(ProtectionOutput);
-    public bool ShowProtectionPreviewPane => CanExportSource && ProtectionPreviewVisible && !string.IsNullOrEmpty(ProtectionPreview);
     private string ProtectionLedgerPath => _protection.ProtLedgerPath;
     private bool HasInternalGeneratedProtectionSource =>
         !string.IsNullOrWhiteSpace(_lastInternalProtectionGeneratedSource);
-    public bool HasRenewalCode => !string.IsNullOrWhiteSpace(ProtectionRenewalCode);
-    public bool IsBusy { get; set; }
-    public string StatusMessage { get; set; } = "Generate a license or select a source EA to begin.";
-    public string ProtectionBrand { get; set; } = string.Empty;
-    public string ProtectionIdentityStatus { get; set; } = "Protection identity is not loaded.";
-    public string ProtectionLicensorId { get; set; } = string.Empty;
-    public bool ProtectionIdentityLoaded { get; set; }
-    public string ProtectionAccount { get; set; } = "0";
-    public string ProtectionEaName { get; set; } = "SELNOTO_Pro_!!";
-    public string ProtectionInjectEaName { get; set; } = "SELNOTO_Pro_!!";
-    public string ProtectionLicenseType { get; set; } = "standard";
-    public DateTime ProtectionExpiry { get; set; } = DateTime.Today.AddYears(1);
-    public string ProtectionVariableName { get; set; } = "_SELNOTO_PRO_BRAND_";
-    public string ProtectionFileName { get; set; } = string.Empty;
-    public string ProtectionFileSize { get; set; } = string.Empty;
-    public bool HasProtectionFile { get; set; }
-    /// <summary>True only when the selected .mq5 is recognized as a supported
-    /// SELNOTO Pro EA.</summary>
-    public bool IsProtectionSourceRecognized { get; set; }
-    public string ProtectionRecognitionStatus { get; set; } =
-        "Load a Full Sail Builder Professional MQL5 EA. Recognition is exact-match only.";
-    public string ProtectionVariant { get; set; } = string.Empty;
-    public bool HasProtectionOutput { get; set; }
-    public bool ProtectionPreviewVisible { get; set; }
-    public string ProtectionPreview { get; set; } = string.Empty;
 
-    /// <summary>Copy of the last injected output shown in the read-only
-    /// protected code pane. Cleared when a new protection source is loaded.</summary>
-    public string ProtectionOutputFileName { get; set; } = string.Empty;
-    public string ProtectionOutput { get; set; } = string.Empty;
+    /// <summary>Inputs of the protection block: a change to any of them makes the last protected output stale.</summary>
+    private static readonly HashSet<string> ProtectionInputPropertyNames = new(StringComparer.Ordinal)
+    {
+        nameof(ProtectionAccount), nameof(ProtectionEaName), nameof(ProtectionInjectEaName), nameof(ProtectionBroker),
+        nameof(ProtectionServer), nameof(ProtectionLicenseType), nameof(ProtectionExpiry), nameof(ProtectionVariableName),
+        nameof(ProtectionLockMode), nameof(ProtectionFailMode), nameof(ProtectionLogInit), nameof(ProtectionExpiryEnforcement),
+        nameof(ProtectionClockRollback), nameof(ProtectionDeadFunctions), nameof(ProtectionWarnDays),
+        nameof(ProtectionTickInterval), nameof(ProtectionTimerSeconds), nameof(ProtectionPreserveExistingPositionManagement),
+        nameof(ProtectionLayer1), nameof(ProtectionLayer2), nameof(ProtectionLayer3), nameof(ProtectionLayer4), nameof(ProtectionLayer5),
+        nameof(ProtectionLayer6), nameof(ProtectionLayer7), nameof(ProtectionLayer8), nameof(ProtectionLayer9), nameof(ProtectionLayer10),
+    };
 
-    /// <summary>Change log of the last injection: one "[tag] text" line per
-    /// applied change. Bound to the read-only "Changes Applied" panel.</summary>
-    public ObservableCollection<string> ProtectionChangeLog { get; set; } = new ObservableCollection<string>();
+    /// <summary>
+    /// Replaces the constructor's random salt with the salt of the stored active identity, if any,
+    /// then marks the salt ready for activation and regeneration.
+    /// </summary>
+    private async Task InitializeProtectionSaltAsync()
+    {
+        try
+        {
+            var identity = await Task.Run(_protection.ProtGetActiveIdentityState).ConfigureAwait(true);
+            if (!string.IsNullOrWhiteSpace(identity?.Salt)) ProtectionSalt = identity.Salt;
+        }
+        catch (Exception ex)
+        {
+            AlraRen.Engine.Shared.CrashBreadcrumbs.Mark("EaEnhancer.InitializeProtectionSalt", ex.Message);
+        }
+        ProtectionSaltReady = true;
+    }
 
-    /// <summary>The local protection ledger, surfaced read-only in the
-    /// LICENSING workflow.</summary>
-    public ObservableCollection<ProtectionRecord> ProtectionLedger { get; set; } = new ObservableCollection<ProtectionRecord>();
+    /// <summary>A ledger is accepted only when every record has an Id and a code, and no Id repeats.</summary>
+    private static bool ValidateLedgerCandidate(IReadOnlyCollection<ProtectionRecord>? records, out string problem)
+    {
+        problem = records is null ? "The ledger is empty or unreadable."
+            : records.Any(r => string.IsNullOrWhiteSpace(r.Id) || string.IsNullOrWhiteSpace(r.Code)) ? "A ledger record has no Id or code."
+            : records.GroupBy(r => r.Id, StringComparer.Ordinal).Any(g => g.Count() > 1) ? "The ledger holds duplicate record Ids."
+            : string.Empty;
+        return problem.Length == 0;
+    }
 
-    /// <summary>The most recently generated renewal code, shown so the operator can
-    /// copy it; empty until a renewal has been generated in this session.</summary>
-    public string ProtectionRenewalCode { get; set; } = string.Empty;
+    /// <summary>
+    /// Writes the ledger through a temp file; the previous ledger is kept as ".bak", which the
+    /// restore falls back to.
+    /// </summary>
+    private bool PersistLedgerCandidate(IReadOnlyCollection<ProtectionRecord>? records, out string problem)
+    {
+        if (!ValidateLedgerCandidate(records, out problem)) return false;
+        try
+        {
+            string path = ProtectionLedgerPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            string temp = path + ".tmp";
+            File.WriteAllText(temp, _protection.ProtExportLedgerJson(records!), new UTF8Encoding(false));
+            if (File.Exists(path)) File.Copy(path, path + ".bak", true);
+            File.Move(temp, path, true);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            problem = ex.Message;
+            return false;
+        }
+    }
 
     // --- Commands ---
 
@@ -459,6 +464,9 @@ public partial class EaEnhancerViewModel
         }
     }
 
+    private bool CanGenerateProtectionPreview() =>
+        CanExportSource && !IsBusy && ((HasProtectionFile && IsProtectionSourceRecognized) || HasInternalGeneratedProtectionSource);
+
     [RelayCommand(CanExecute = nameof(CanGenerateProtectionPreview))]
     private async Task GenerateProtectionPreview()
     {
@@ -473,7 +481,7 @@ public partial class EaEnhancerViewModel
             StatusMessage = "Load a recognizable SELNOTO Pro EA or generate an EA in this module first.";
             return;
         }
-        if (!ValidateProtectionInputs(requireIdentity: true)) return;
+        if (!ValidateProtectionInputs(forInjection: false)) return;
 
         // Both generations and all inputs are captured before the await, so the block is built
         // from one consistent set of values. A changed source or setting makes the result be
@@ -521,6 +529,9 @@ public partial class EaEnhancerViewModel
         }
     }
 
+    private bool CanInjectProtection() =>
+        ProtectionIdentityLoaded && !IsBusy && ((HasProtectionFile && IsProtectionSourceRecognized) || HasInternalGeneratedProtectionSource);
+
     [RelayCommand(CanExecute = nameof(CanInjectProtection))]
     private async Task InjectProtection()
     {
@@ -536,7 +547,7 @@ public partial class EaEnhancerViewModel
             StatusMessage = "Activate the protection identity first.";
             return;
         }
-        if (!ValidateProtectionInputs(requireIdentity: true)) return;
+        if (!ValidateProtectionInputs(forInjection: true)) return;
 
         var sourceToUse = _protectionSource;
         // The internally generated source is used only when no recognized file is loaded; a
