@@ -39,7 +39,7 @@ public partial class EaEnhancerViewModel : ObservableObject
         IConfigPersistence configPersistence,
         DashboardInjector? dashboard = null,
         PortfolioMergeViewModel? portfolioMerge = null,
-        LicenseManager? licenseManager = null,
+        Services.LicenseManager? licenseManager = null,
         IEaBuildService? buildService = null,
         IWorkspaceHandoffBus? handoffBus = null,
         BuildCenterSessionState? buildSession = null)

@@ -153,7 +153,7 @@ public partial class EaEnhancerViewModel : ObservableObject
             long injectorGeneration = _injectorSourceGeneration;
             var multiSymbolSettings = InjectorEnhancements.GetMultiSymbolSettings();
             var mtfSettings = InjectorEnhancements.GetMultiTimeframeSettings();
-            var multiSymbolTarget = MultiSymbolTarget.ExpertAdvisor;
+            var multiSymbolTarget = MultiSymbolTarget.Single;
             // The option generation is read atomically because NotifyInjectorOptionChanged
             // increments it with Interlocked.
             long optionsGeneration = Interlocked.Read(ref _injectorOptionsGeneration);

@@ -106,7 +106,7 @@ public partial class EaEnhancerViewModel
             return;
         }
 
-        await this.CopyTextAsync(this._protection.ProtCopySalt(this.ProtectionSalt));
+        await CopyTextAsync(this._protection.ProtCopySalt(this.ProtectionSalt));
     }
 
     [RelayCommand]
@@ -270,7 +270,7 @@ public partial class EaEnhancerViewModel
             return;
         }
 
-        await this.CopyTextAsync(this.ProtectionGeneratedCode);
+        await CopyTextAsync(this.ProtectionGeneratedCode);
     }
 
     [RelayCommand]
@@ -290,7 +290,7 @@ public partial class EaEnhancerViewModel
             return;
         }
 
-        await this.CopyTextAsync(this._protection.ProtCopyEmailTemplate(
+        await CopyTextAsync(this._protection.ProtCopyEmailTemplate(
             rec,
             this.ProtectionBrand,
             this.ProtectionGeneratedCode,
@@ -376,7 +376,7 @@ public partial class EaEnhancerViewModel
         var row = ProtectionLedger.FirstOrDefault(x => x.Id == id);
         if (row is not null)
         {
-            await this.CopyTextAsync(this._protection.ProtCopyLedgerCode(ProtectionLedger, id));
+            await CopyTextAsync(this._protection.ProtCopyLedgerCode(ProtectionLedger, id));
         }
     }
 
@@ -629,7 +629,7 @@ public partial class EaEnhancerViewModel
             return;
         }
 
-        await this.CopyTextAsync(this.ProtectionRenewalCode);
+        await CopyTextAsync(this.ProtectionRenewalCode);
     }
 
     [RelayCommand]
@@ -648,7 +648,7 @@ public partial class EaEnhancerViewModel
             this.StatusMessage = "Generate a current renewal code before copying its email template.";
             return;
         }
-        await this.CopyTextAsync(this._protection.ProtCopyRenewalEmail(renewal, this.ProtectionBrand));
+        await CopyTextAsync(this._protection.ProtCopyRenewalEmail(renewal, this.ProtectionBrand));
         this.StatusMessage = "Renewal email template copied.";
     }
 
