@@ -30,24 +30,6 @@ public partial class PortfolioMergeViewModel : ObservableObject
 
     internal static string NormalizeLabel(string text) => new string(text.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
-    [ObservableProperty]
-    private bool multiTimeframeHedgingAware;
-
-    [ObservableProperty]
-    private bool multiTimeframeLogSizing;
-
-    [ObservableProperty]
-    private bool multiTimeframeEnableTimer;
-
-    [ObservableProperty]
-    private int multiTimeframeTimerMilliseconds = 3000;
-
-    [ObservableProperty]
-    private int multiTimeframeHistoryRetrySeconds = 10;
-
-    [ObservableProperty]
-    private int multiTimeframePendingHistoryLogSeconds = 30;
-
     partial void OnBaseMagicChanged(int value) => ReassignMagic();
 
     partial void OnSymbolOverridesChanged(bool value) => OnEnhancementModuleChanged(value);
@@ -182,7 +164,13 @@ public partial class PortfolioMergeViewModel : ObservableObject
         RefreshSummary();
     }
 
-    partial void OnEnhDdChanged(bool value) => OnEnhancementModuleChanged(value);
+    partial void OnEnhDdChanged(bool value)
+    {
+        // Picking "DD % guard" locks "Default DD on" on (it is the same guard).
+        if (value)
+            EnhDdDefOn = true;
+        OnEnhancementModuleChanged(value);
+    }
 
     partial void OnEnhSpreadChanged(bool value) => OnEnhancementModuleChanged(value);
 

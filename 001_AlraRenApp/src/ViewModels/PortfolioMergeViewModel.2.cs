@@ -191,6 +191,8 @@ public partial class PortfolioMergeViewModel : ObservableObject {
 
     // -- Enrichment: Session Daily Filter -----------------------------------
     [ObservableProperty]
+    private bool _enhSessFilterOn = true;
+    [ObservableProperty]
     private bool _enhSessDailyEnable = true;
     [ObservableProperty]
     private int _enhSessStartH = 8;

@@ -349,10 +349,10 @@ public partial class PortfolioMergeViewModel : ObservableObject
     /// Also accepts legacy-key aliases.</summary>
     public void ApplyEnhancementOptionsSnapshot(System.Collections.Generic.IReadOnlyDictionary<string, object> values)
     {
-        // Writable public properties are keyed by their kz form, ignoring case. ToDictionary
+        // Writable public properties are keyed by their NormalizeKey form, ignoring case. ToDictionary
         // throws if two property names collapse to the same key.
         var props = GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-            .Where(p => p.CanWrite).ToDictionary(p => kz(p.Name), p => p, StringComparer.OrdinalIgnoreCase);
+            .Where(p => p.CanWrite).ToDictionary(p => NormalizeKey(p.Name), p => p, StringComparer.OrdinalIgnoreCase);
 
         var map = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -402,10 +402,10 @@ public partial class PortfolioMergeViewModel : ObservableObject
 
         foreach (var kv in values)
         {
-            // Both sides go through kz before lookup: the incoming key, and (when building props)
-            // each property name. A mapped target is passed through kz again, so a map value must
+            // Both sides go through NormalizeKey before lookup: the incoming key, and (when building props)
+            // each property name. A mapped target is passed through NormalizeKey again, so a map value must
             // survive that same normalisation to find its property.
-            var key = kz(kv.Key);
+            var key = NormalizeKey(kv.Key);
             if (!map.TryGetValue(key, out var mapped))
             {
                 // Legacy project/preset aliases.
@@ -413,7 +413,7 @@ public partial class PortfolioMergeViewModel : ObservableObject
                 else if (key.Equals("enhhidestrat", StringComparison.OrdinalIgnoreCase)) mapped = nameof(HideStrategyInputs);
             }
             PropertyInfo? prop = null;
-            if (mapped != null) { props.TryGetValue(kz(mapped), out prop); }
+            if (mapped != null) { props.TryGetValue(NormalizeKey(mapped), out prop); }
             else if (!props.TryGetValue(key, out prop))
             {
                 // Last fallback: unique case-insensitive suffix so any register
@@ -457,6 +457,6 @@ public partial class PortfolioMergeViewModel : ObservableObject
     /// <summary>Returns the advanced enhancement fields keyed by their prefixed property names.</summary>
     public System.Collections.Generic.IReadOnlyDictionary<string, object> GetAdvancedEnhancementsDictionary() =>
         GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-            .Where(p => p.CanRead && IsAdvFieldProperty(p))
+            .Where(p => p.CanRead && IsGridOrPositionCapProperty(p))
             .ToDictionary(p => "grid_" + p.Name, p => p.GetValue(this), StringComparer.OrdinalIgnoreCase);
 }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using AlraRen.App.Models;
 using AlraRen.Engine.EaEnhancement;
 
 namespace AlraRen.App.ViewModels;

@@ -320,7 +320,7 @@ public sealed partial class PortfolioMergeViewModel
         _stateVersion++;
         Files.Clear();
         Findings.Clear();
-        InvalidateOutput(generatedOutputWasCleared: false);
+        InvalidateOutput(notifyState: false);
         NotifyExportCommands();
         CancelCommand.NotifyCanExecuteChanged();
         Status = "Cleared.";

@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EAEnhancer.Licensing;
 using Microsoft.Win32;
-using AlraRen.App.Complementary;
-using AlraRen.App.Models;
 using AlraRen.App.Services;
 
 namespace AlraRen.App.ViewModels;

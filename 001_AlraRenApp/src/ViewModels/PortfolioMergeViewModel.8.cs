@@ -7,9 +7,7 @@ using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.Painting.Effects;
-using AlraRen.Core;
 using AlraRen.Engine;
-using AlraRen.App.Infrastructure;
 namespace AlraRen.App.ViewModels
 {
     // ══════════════════════════════════════════════════════════════════════════

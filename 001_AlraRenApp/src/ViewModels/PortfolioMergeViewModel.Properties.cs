@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlraRen.App.Services;
-using AlraRen.Engine.Ea;
-using AlraRen.Engine.Portfolio;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 
