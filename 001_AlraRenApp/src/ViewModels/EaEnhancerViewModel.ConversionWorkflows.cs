@@ -547,7 +547,7 @@ public partial class EaEnhancerViewModel
 
             string outputName = Path.GetFileNameWithoutExtension(handoff.FileName);
             var artifact = Engine.BuildCenter.GeneratedEaArtifact.FromSource(
-                Engine.BuildCenter.EaSourceKind.PortfolioMerge, handoff.Source, outputName);
+                Engine.BuildCenter.EaSourceKind.Selnoto, handoff.Source, outputName);
             var result = await _buildService.BuildAsync(
                     new Engine.BuildCenter.EaBuildRequest(artifact, false),
                     _licenseManager?.Result,
