@@ -5,14 +5,10 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlraRen.App.Services;
-using AlraRen.App.Services.Update;
-using AlraRen.App.Services.Session;
 using Microsoft.Win32;
 using Brushes = System.Windows.Media.Brushes;
 using DispatcherPriority = System.Windows.Threading.DispatcherPriority;
 using MediaFontFamily = System.Windows.Media.FontFamily;
-using UploadedFileViewModel = AlraRen.App.Services.UploadedFileViewModel;
-using AlraRen.App.Views.Backtest;
 using AlraRen.Engine.EaEnhancement;
 using AlraRen.Engine.BuildCenter;
 using AlraRen.Engine.Shared;
@@ -43,7 +39,7 @@ public partial class EaEnhancerViewModel : ObservableObject
         IConfigPersistence configPersistence,
         DashboardInjector? dashboard = null,
         PortfolioMergeViewModel? portfolioMerge = null,
-        LicenseManager? licenseManager = null,
+        Services.LicenseManager? licenseManager = null,
         IEaBuildService? buildService = null,
         IWorkspaceHandoffBus? handoffBus = null,
         BuildCenterSessionState? buildSession = null)
