@@ -158,4 +158,7 @@ void OnDeinit(const int reason)
    delete actionTrade;
   }
 """;
+
+    /// <summary>A second strategy on the same framework: its own name and magic.</summary>
+    public static readonly string SecondEa = NettingEa.Replace("Sample Strategy", "Second Strategy").Replace("= 1234;", "= 5678;");
 }
