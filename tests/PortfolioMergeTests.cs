@@ -18,7 +18,7 @@ public class PortfolioMergeTests
             w.Write(second);
         var entries = Portfolio.PIngestZip(zip).Prepend(("A.mq5", Samples.NettingEa)).ToArray();
         File.Delete(zip);
-        return Portfolio.RenderFileList(entries.Select(e => Portfolio.PReadFile(e.Name, e.Source, true, 0)), 5000);
+        return Portfolio.RenderFileList(entries.Select(e => Portfolio.PReadFile(e.Item1, e.Item2, true, 0)), 5000);
     }
 
     private static void AssertOnce(string code, params string[] texts)
