@@ -140,6 +140,7 @@ ActionTrade *actionTrade;
 int OnInit()
   {
    actionTrade=new ActionTrade();
+   actionTrade.EntryAmount = Entry_Amount;
    return(INIT_SUCCEEDED);
   }
 

@@ -8,33 +8,33 @@ public sealed partial class MoneyManagementInjector
     private string ApplySingleRuntimeHooks(string code, IReadOnlyDictionary<string, object> options)
     {
 
-        bool mm = EI(options, "mm_Enable", EI(options, "enabled", false));
-        bool enhSpread = EI(options, "enh_Spread", false);
-        bool enhExecRetry = EI(options, "enh_ExecRetry", false);
-        bool enhNews = mm && EI(options, "enh_News", false);
-        bool enhWin = mm && EI(options, "enh_Win", false);
-        bool enhLoss = mm && EI(options, "enh_Loss", false);
-        bool enhSession = EI(options, "enh_Session", false);
-        bool enhLotCap = EI(options, "enh_LotCap", false);
-        bool enhSessionLotCap = EI(options, "enh_SessionLotCap", false);
-        bool enhATRSL = mm && EI(options, "enh_ATRSL", false);
-        bool enhATRTP = mm && EI(options, "enh_ATRTP", false);
-        bool enhATRBE = mm && EI(options, "enh_ATRBE", false);
-        bool enhATRTSL = mm && EI(options, "enh_ATRTSL", false);
-        bool enhDailyPL = EI(options, "enh_DailyPL", false);
-        bool enhConsecHalt = EI(options, "enh_ConsecHalt", false);
-        bool enhGlobalNBars = EI(options, "enh_GlobalNBars", false);
-        bool enhDailyTradeLimit = EI(options, "enh_DailyTradeLimit", false);
-        bool enhCooldown = EI(options, "enh_Cooldown", false);
-        bool enhNewsNamed = EI(options, "enh_NewsNamed", false);
-        bool enhCSVLogger = EI(options, "enh_CSVLogger", false);
-        bool enhEnrichComment = EI(options, "enh_EnrichComment", false);
+        bool mm = B(options, "mm_Enable", B(options, "enabled", false));
+        bool enhSpread = B(options, "enh_Spread", false);
+        bool enhExecRetry = B(options, "enh_ExecRetry", false);
+        bool enhNews = mm && B(options, "enh_News", false);
+        bool enhWin = mm && B(options, "enh_Win", false);
+        bool enhLoss = mm && B(options, "enh_Loss", false);
+        bool enhSession = B(options, "enh_Session", false);
+        bool enhLotCap = B(options, "enh_LotCap", false);
+        bool enhSessionLotCap = B(options, "enh_SessionLotCap", false);
+        bool enhATRSL = mm && B(options, "enh_ATRSL", false);
+        bool enhATRTP = mm && B(options, "enh_ATRTP", false);
+        bool enhATRBE = mm && B(options, "enh_ATRBE", false);
+        bool enhATRTSL = mm && B(options, "enh_ATRTSL", false);
+        bool enhDailyPL = B(options, "enh_DailyPL", false);
+        bool enhConsecHalt = B(options, "enh_ConsecHalt", false);
+        bool enhGlobalNBars = B(options, "enh_GlobalNBars", false);
+        bool enhDailyTradeLimit = B(options, "enh_DailyTradeLimit", false);
+        bool enhCooldown = B(options, "enh_Cooldown", false);
+        bool enhNewsNamed = B(options, "enh_NewsNamed", false);
+        bool enhCSVLogger = B(options, "enh_CSVLogger", false);
+        bool enhEnrichComment = B(options, "enh_EnrichComment", false);
 
-        bool needsGate = EI(options, "enh_DD", false)
+        bool needsGate = B(options, "enh_DD", false)
             || enhSpread || enhNews || enhWin || enhLoss || enhSession
             || enhLotCap || enhDailyPL || enhConsecHalt || enhGlobalNBars
             || enhDailyTradeLimit || enhCooldown || enhNewsNamed
-            || enhSessionLotCap || EI(options, "enh_PerStratCap", false);
+            || enhSessionLotCap || B(options, "enh_PerStratCap", false);
 
         if (mm)
         {
@@ -92,7 +92,7 @@ public sealed partial class MoneyManagementInjector
             code = code.Replace("Sleep(TRADE_RETRY_WAIT);", "Sleep(ENH_TradeRetryWaitMs);", StringComparison.Ordinal);
         }
         StringBuilder init = new();
-        if (EI(options, "enh_GridPoints", false) || EI(options, "enhGridPoints", false) || EI(options, "enh_GridATR", false) || EI(options, "enhGridATR", false))
+        if (B(options, "enh_GridPoints", false) || B(options, "enhGridPoints", false) || B(options, "enh_GridATR", false) || B(options, "enhGridATR", false))
         {
             init.AppendLine("   if(ENH_GridPts_Enable && ENH_GridPts_TrailStepWarn) ENH_Grid_WarnTrailStepVsSpread(\"Pip grid\",ENH_GridPts_TrailArmCcy,ENH_GridPts_TrailStepCcy);");
             init.AppendLine("   if(ENH_GridPts_Enable) { ENH_Grid_WarnZeroTrailStep(\"Pip grid\",ENH_GridPts_TrailArmCcy,ENH_GridPts_TrailStepCcy); ENH_Grid_WarnLegSLTPNoBasketSL(\"Pip grid\",(int)ENH_GridPts_LegSLTPMode,ENH_GridPts_StopLossCcy,ENH_GridPts_SLPctEquity); }");
@@ -163,7 +163,7 @@ public sealed partial class MoneyManagementInjector
             }
         }
 
-        if (EI(options, "enh_HideSELNOTO", false))
+        if (B(options, "enh_HideSELNOTO", false))
         {
             foreach (var field in new[] { "Entry_Amount", "Maximum_Amount", "Adding_Amount", "Reducing_Amount", "Protection_Min_Account", "Bar_Close_Advance", "Write_Log_File" })
             {
@@ -174,7 +174,7 @@ public sealed partial class MoneyManagementInjector
             }
         }
 
-        if (EI(options, "enh_HideStrat", false))
+        if (B(options, "enh_HideStrat", false))
         {
             var rxStrategy = new Regex(
                 @"^([ \t]*(?:static )?input[ \t]+(\w+)[ \t]+((?:IndicatorName\d+|Slot\d+IndParam\d+))[ \t]*=[ \t]*([^;\n]+);[^\n]*)$",

@@ -176,7 +176,7 @@ public sealed partial class MoneyManagementInjector
             changes.Add(new EnhancementChange("patched", "Previous GARRADEX MM/enhancement injection and inline hooks were reverted before re-injection."));
         }
 
-        var block = MmBuildMql5Block(options, string.Equals(target, "single", StringComparison.OrdinalIgnoreCase));
+        var block = MmBuildMql5Block(options, string.Equals(target, "portfolio", StringComparison.OrdinalIgnoreCase));
 
         // Inject after static input block (prefer before "A unique number of the expert's orders.")
         if (string.Equals(target, "portfolio", StringComparison.OrdinalIgnoreCase))
@@ -375,7 +375,7 @@ public sealed partial class MoneyManagementInjector
         return new EnhancementResult(
             working,
             changes,
-            StrictCompilable: unchanged ? false : null);
+            ChangedOverride: unchanged ? false : null);
     }
 
     // ── Small utilities ──────────────────────────────────────────────────────

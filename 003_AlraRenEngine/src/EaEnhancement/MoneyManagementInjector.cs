@@ -411,4 +411,65 @@ public sealed partial class MoneyManagementInjector
         return MmBuildMql5Block(options, false);
     }
 
+    /// <summary>
+    /// The GARRADEX MM Suite: its inputs first, then, from <c>bool GARRADEX_TickCache()</c> on, the
+    /// functions that the runtime hooks call (lot sizing by mm_Method, martingale, entry gates,
+    /// ATR stops, logging, comment enrichment), each under its NHS_ name and its GARRADEX_ alias.
+    /// A portfolio also gets the Drawdown Guardian, grid and per-strategy cap blocks of
+    /// PortfolioEnhancementEmitter, which read the portfolio's magic range.
+    /// </summary>
+    public string MmBuildMql5Block(IReadOnlyDictionary<string, object?> options, bool isPortfolio)
+    {
+        string N(string key, double fallback) => GetNonZeroDoubleOption(options, key, fallback).ToString(CultureInfo.InvariantCulture);
+        string I(string key, int fallback) => GetNonZeroIntOption(options, key, fallback).ToString(CultureInfo.InvariantCulture);
+        string F(string key) => B(options, key, false) ? "true" : "false";
+        string S(string key, string fallback) => GetNonEmptyOptionString(options, key, fallback).Replace("\\", "\\\\").Replace("\"", "\\\"");
+
+        var tokens = new Dictionary<string, string>
+        {
+            ["MM_ENABLE"] = B(options, "mm_Enable", B(options, "enabled", false)) ? "true" : "false",
+            ["METHOD"] = GetNonZeroIntOption(options, "mm_Method", 0).ToString(CultureInfo.InvariantCulture),
+            ["FIXED"] = N("mm_FixedSize", 0.1), ["RISK_EQ"] = N("mm_RiskPctEquity", 1), ["SL_EQ"] = I("mm_SLPtsEquity", 500),
+            ["RISK_BAL"] = N("mm_RiskPctBalance", 1), ["SL_BAL"] = I("mm_SLPtsBalance", 500),
+            ["BASE_EQ"] = N("mm_BaseEquity", 10000), ["BASE_LOT"] = N("mm_BaseLotSize", 0.1),
+            ["MIN_LOTS"] = N("mm_MinLots", 0.01), ["MAX_LOTS"] = N("mm_MaxLots", 100), ["NO_MM"] = N("mm_LotsIfNoMM", 0.1),
+            ["DECIMALS"] = I("mm_Decimals", 2),
+            ["MART"] = F("mm_AllowMartingale"), ["MART_START"] = N("mm_MartLotsStart", 0.01), ["MART_MULT"] = N("mm_MartMultiplier", 2),
+            ["MART_STEPS"] = I("mm_MartMaxSteps", 5), ["MART_SEP"] = F("mm_MartSeparateByDir"),
+            ["WIN"] = F("enh_Win"), ["LOSS"] = F("enh_Loss"),
+            ["SPREAD"] = F("enh_Spread"), ["SPREAD_MAX"] = I("enh_Spread_MaxPts", 30),
+            ["SESSION"] = F("enh_Session"), ["SESSION_START"] = I("enh_Session_Start", 0), ["SESSION_END"] = I("enh_Session_End", 24),
+            ["LOTCAP"] = F("enh_LotCap"), ["LOTCAP_MAX"] = N("enh_LotCap_Max", 1),
+            ["DAILYPL"] = F("enh_DailyPL"), ["DAILY_LOSS"] = N("enh_DailyPL_LossPct", 3), ["DAILY_PROFIT"] = N("enh_DailyPL_ProfitPct", 0),
+            ["CONSEC"] = F("enh_ConsecHalt"), ["CONSEC_MAX"] = I("enh_ConsecHalt_Max", 3),
+            ["TRADELIMIT"] = F("enh_DailyTradeLimit"), ["TRADELIMIT_MAX"] = I("enh_DailyTradeLimit_Max", 10),
+            ["COOLDOWN"] = F("enh_Cooldown"), ["COOLDOWN_MIN"] = I("enh_Cooldown_Minutes", 60),
+            ["NEWS"] = F("enh_News"), ["NEWSNAMED"] = F("enh_NewsNamed"), ["NEWS_MIN"] = I("enh_News_Minutes", 30),
+            ["NBARS"] = F("enh_GlobalNBars"), ["NBARS_COUNT"] = I("enh_GlobalNBars_Count", 20),
+            ["EXITS"] = F("enh_GlobalExits"), ["EXITS_SL"] = I("enh_GlobalExits_SL", 15000), ["EXITS_TP"] = I("enh_GlobalExits_TP", 0), ["EXITS_BE"] = I("enh_GlobalExits_BE", 0),
+            ["REGIME"] = F("enh_GlobalRegime"),
+            ["R0"] = I("enh_GlobalRegime_P0", 14), ["R1"] = I("enh_GlobalRegime_P1", 50), ["R2"] = N("enh_GlobalRegime_P2", 0.5),
+            ["R3"] = N("enh_GlobalRegime_P3", 1), ["R4"] = N("enh_GlobalRegime_P4", 0.1), ["R5"] = I("enh_GlobalRegime_P5", 2),
+            ["RETRY"] = I("enh_ExecRetry_Count", 3), ["RETRY_WAIT"] = I("enh_ExecRetry_WaitMs", 500),
+            ["ATRSL"] = F("enh_ATRSL"), ["ATRTP"] = F("enh_ATRTP"), ["ATRBE"] = F("enh_ATRBE"), ["ATRTSL"] = F("enh_ATRTSL"),
+            ["ATR_PERIOD"] = I("enh_ATR_Period", 14), ["ATR_SL"] = N("enh_ATRSL_Mult", 2), ["ATR_TP"] = N("enh_ATRTP_Mult", 3),
+            ["ATR_BE"] = N("enh_ATRBE_Mult", 1), ["ATR_TSL"] = N("enh_ATRTSL_Mult", 1.5),
+            ["CSV"] = F("enh_CSVLogger"), ["CSV_FILE"] = S("enh_CSVLogger_File", "garradex_trades.csv"),
+            ["ENRICH"] = F("enh_EnrichComment"), ["ENRICH_PREFIX"] = S("enh_EnrichComment_Prefix", "GX"),
+            ["TEST_OPEN_PRICES"] = F("enh_TestOpenPrices"),
+        };
+
+        string block = Regex.Replace(LoadResource("GarradexMmSuite.mqh"), @"\{\{(\w+)\}\}", m => tokens[m.Groups[1].Value]);
+        string enhancements = isPortfolio ? PortfolioEnhancementEmitter.Emit(options!) : string.Empty;
+        return block.Replace("// PORTFOLIO_ENHANCEMENTS\n", enhancements + "\n", StringComparison.Ordinal);
+    }
+
+    internal static string LoadResource(string fileName)
+    {
+        var asm = typeof(MoneyManagementInjector).Assembly;
+        string name = asm.GetManifestResourceNames().Single(n => n.EndsWith(fileName, StringComparison.Ordinal));
+        using var reader = new StreamReader(asm.GetManifestResourceStream(name)!);
+        return reader.ReadToEnd().Replace("\r\n", "\n");
+    }
+
 }
