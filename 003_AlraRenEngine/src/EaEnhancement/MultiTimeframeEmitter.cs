@@ -115,7 +115,7 @@ public static class MultiTimeframeEmitter
     /// All four traits must be present. A partial match is rejected rather than emitted with
     /// guessed portfolio wiring.
     /// </summary>
-    private static bool LooksLikePortfolioSource(string source)
+    internal static bool LooksLikePortfolioSource(string source)
         => Regex.IsMatch(source, @"(?m)^\s*#define\s+PORTFOLIO_SIZE\s+\d+\s*$", RegexOptions.CultureInvariant)
            && source.Contains("Base_Magic_Number", StringComparison.Ordinal)
            && source.Contains("g_activeStrategyIndex", StringComparison.Ordinal)
@@ -319,7 +319,7 @@ void OnDeinit(const int reason) {{ if(NHS_MTF_EnableTimer) EventKillTimer(); {de
         return begin < 0 ? source : source.Insert(begin, marker + "\n");
     }
 
-    private static string InsertBeforeActionTrade(string source, string text)
+    internal static string InsertBeforeActionTrade(string source, string text)
     {
         // The core goes before ActionTrade so its helpers and forward declarations precede every
         // use. Without the anchor it is prepended.
@@ -328,7 +328,7 @@ void OnDeinit(const int reason) {{ if(NHS_MTF_EnableTimer) EventKillTimer(); {de
         return anchor < 0 ? text + "\n" + source : source.Insert(anchor, text + "\n");
     }
 
-    private static string InsertAtStrategyAnchor(string source, string text)
+    internal static string InsertAtStrategyAnchor(string source, string text)
     {
         // Both inserts target the same anchor. The anchor moves down after each insert, so the
         // wrapper lands after the engine functions. With no anchor, text is appended at the end.
@@ -345,7 +345,7 @@ void OnDeinit(const int reason) {{ if(NHS_MTF_EnableTimer) EventKillTimer(); {de
         return source;
     }
 
-    private static FunctionSlice? ExtractFunction(string source, string returnType, string name, string parameters)
+    internal static FunctionSlice? ExtractFunction(string source, string returnType, string name, string parameters)
     {
         // The parameter list must match exactly apart from surrounding whitespace, so overloads
         // with other signatures are not taken.
@@ -382,7 +382,7 @@ void OnDeinit(const int reason) {{ if(NHS_MTF_EnableTimer) EventKillTimer(); {de
         return -1;
     }
 
-    private sealed record FunctionSlice(string Name, int Start, int OpenBrace, int End, string Body)
+    internal sealed record FunctionSlice(string Name, int Start, int OpenBrace, int End, string Body)
     {
         public string FullText => Name + Body;
     }
@@ -391,5 +391,5 @@ void OnDeinit(const int reason) {{ if(NHS_MTF_EnableTimer) EventKillTimer(); {de
     /// ignores.
     /// </summary>
     private static string ToMqlTimeframe(string value) => value switch { "M1" => "NHS_MTF_M1", "M5" => "NHS_MTF_M5", "M15" => "NHS_MTF_M15", "M30" => "NHS_MTF_M30", "H1" => "NHS_MTF_H1", "H4" => "NHS_MTF_H4", "D1" => "NHS_MTF_D1", "W1" => "NHS_MTF_W1", "MN1" => "NHS_MTF_MN1", _ => "NHS_MTF_OFF" };
-    private static string Bool(bool value) => value ? "true" : "false";
+    internal static string Bool(bool value) => value ? "true" : "false";
 }
