@@ -47,8 +47,9 @@ public partial class PortfolioMergeTests
         var code = new IndicatorAndFrameworkService().Generate(Import(Samples.SecondEa), opts);
 
         AssertOnce(code, "ENHANCEMENT SUITE — INPUTS", "ENHANCEMENT SUITE — HELPERS", "bool GARRADEX_TickCache()",
-            "ADVANCED PORTFOLIO ENHANCEMENTS", "enum ENUM_DD_COOLDOWN_MODE", "input bool GARRADEX_Dash_Enable",
-            "void OnTimer()", "int OnInit()", "class ActionTrade", "g_traders[1].EntryAmount = GARRADEX_MM_ComputeLot();");
+            "ADVANCED PORTFOLIO ENHANCEMENTS", "enum ENUM_DD_COOLDOWN_MODE", "input bool   GARRADEX_Dash_Enable",
+            "void OnTimer()", "int OnInit()", "class ActionTrade\n");
+        Assert.Equal(2, Regex.Matches(code, Regex.Escape("EntryAmount = GARRADEX_MM_ComputeLot();")).Count);
     }
 
     [Fact]

@@ -415,8 +415,8 @@ public sealed partial class MoneyManagementInjector
     /// The GARRADEX MM Suite: its inputs first, then, from <c>bool GARRADEX_TickCache()</c> on, the
     /// functions that the runtime hooks call (lot sizing by mm_Method, martingale, entry gates,
     /// ATR stops, logging, comment enrichment), each under its NHS_ name and its GARRADEX_ alias.
-    /// A portfolio also gets the Drawdown Guardian, grid and per-strategy cap blocks of
-    /// PortfolioEnhancementEmitter, which read the portfolio's magic range.
+    /// One block serves both targets: a portfolio's drawdown and grid blocks come from
+    /// PortfolioAdvancedEnhancementEmitter in Generate, which declares their shared enum.
     /// </summary>
     public string MmBuildMql5Block(IReadOnlyDictionary<string, object?> options, bool isPortfolio)
     {
@@ -459,9 +459,7 @@ public sealed partial class MoneyManagementInjector
             ["TEST_OPEN_PRICES"] = F("enh_TestOpenPrices"),
         };
 
-        string block = Regex.Replace(LoadResource("GarradexMmSuite.mqh"), @"\{\{(\w+)\}\}", m => tokens[m.Groups[1].Value]);
-        string enhancements = isPortfolio ? PortfolioEnhancementEmitter.Emit(options!) : string.Empty;
-        return block.Replace("// PORTFOLIO_ENHANCEMENTS\n", enhancements + "\n", StringComparison.Ordinal);
+        return Regex.Replace(LoadResource("GarradexMmSuite.mqh"), @"\{\{(\w+)\}\}", m => tokens[m.Groups[1].Value]);
     }
 
     internal static string LoadResource(string fileName)

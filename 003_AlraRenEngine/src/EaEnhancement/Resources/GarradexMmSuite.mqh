@@ -363,7 +363,6 @@ string NHS_EnrichComment(string comment)
   }
 string GARRADEX_EnrichComment(string comment) { return NHS_EnrichComment(comment); }
 
-// PORTFOLIO_ENHANCEMENTS
 //+------------------------------------------------------------------+
 //| END GARRADEX ENHANCEMENT RUNTIME                                  |
 //+------------------------------------------------------------------+
