@@ -595,7 +595,7 @@ public partial class EaEnhancerViewModel
         HasProtectionFile = true;
         IsProtectionSourceRecognized = recognition.IsRecognized;
         ProtectionVariant = recognition.IsRecognized
-            ? Engine.EaEnhancement.CommercialEaProtectionAdapter.EaVariant.SelnotoPro.ToString()
+            ? Engine.EaEnhancement.CommercialEaProtectionAdapter.EaVariant.SelnotoProMql5.ToString()
             : string.Empty;
         ProtectionRecognitionStatus = recognition.IsRecognized
             ? "Generated EA received from " + origin + ". EA Protection is ready."
