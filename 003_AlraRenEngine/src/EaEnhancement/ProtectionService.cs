@@ -231,14 +231,18 @@ public sealed class ProtectionService
             {{CommercialEaProtectionAdapter.Marker}}
             // Licensor {{_licensorId}} | {{licenseType}} | issued for {{account}} until {{ExpiryText(expiryUnix)}} | build {{nonce}}
             input string {{var}} = ""; // Activation code
-            string ProtEaName = "{{eaName.Replace("\"", "")}}";
+            string ProtEaName = "{{eaName.Trim().Replace("\"", "")}}";
             string ProtKeyHex = "{{Convert.ToHexStringLower(key)}}";
             string ProtWatermark = "{{Watermark(account.Trim(), eaName.Trim())}}";
             string ProtHmacHex(string msg)
               {
                uchar k[64], ipad[], opad[], m[], none[], ih[], oh[];
                ArrayInitialize(k,0);
-               for(int i=0;i<StringLen(ProtKeyHex)/2;i++) k[i]=(uchar)StringToInteger("0x"+StringSubstr(ProtKeyHex,i*2,2));
+               for(int i=0;i<StringLen(ProtKeyHex);i++)
+             {
+              ushort c=StringGetCharacter(ProtKeyHex,i);
+              k[i/2]=(uchar)(k[i/2]*16+(c>='a' ? c-'a'+10 : c-'0'));
+             }
                ArrayResize(ipad,64); ArrayResize(opad,64);
                for(int i=0;i<64;i++) { ipad[i]=(uchar)(k[i]^0x36); opad[i]=(uchar)(k[i]^0x5c); }
                int len=StringToCharArray(msg,m,0,WHOLE_ARRAY,CP_UTF8)-1;
