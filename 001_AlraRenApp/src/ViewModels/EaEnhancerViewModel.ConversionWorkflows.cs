@@ -505,6 +505,30 @@ public partial class EaEnhancerViewModel
         await LoadInjectorFileAsync(dlg.FileName);
     }
 
+    /// <summary>
+    /// Queues .mq5 files dropped onto the hedge converter for bulk conversion, each with its
+    /// recognizer verdict; a path already queued is skipped.
+    /// </summary>
+    public async Task HandleHedgeDropAsync(IEnumerable<string> paths)
+    {
+        string[] files = (paths ?? []).Where(p => p.EndsWith(".mq5", StringComparison.OrdinalIgnoreCase) && File.Exists(p)
+            && !BulkFiles.Any(b => string.Equals(b.FullPath, p, StringComparison.OrdinalIgnoreCase))).ToArray();
+        var items = await Task.Run(() => files.Select(path =>
+        {
+            var recognition = _selnotoRecognizer.Analyze(BoundedFileReader.ReadAllText(path, 8L * 1024L * 1024L));
+            return new BulkFileItem(path, Path.GetFileName(path), new FileInfo(path).Length)
+            {
+                IsRecognized = recognition.IsRecognized,
+                RecognitionStatus = recognition.IsRecognized ? "recognized" : "not a SELNOTO Pro EA",
+            };
+        }).ToList());
+        foreach (var item in items)
+            BulkFiles.Add(item);
+        HedgeSingleMode = items.Count == 0 && HedgeSingleMode;
+        ProcessBulkCommand.NotifyCanExecuteChanged();
+        StatusMessage = $"{items.Count} file(s) queued for bulk hedge conversion.";
+    }
+
     /// <summary>Accepts one .mq5 file dropped onto the Injector surface.</summary>
     public async Task HandleInjectorDropAsync(IEnumerable<string> paths)
     {

@@ -27,6 +27,13 @@ public partial class EaEnhancementView : UserControl
         e.Handled = true;
     }
 
+    private async void HedgeDrop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (ViewModel is { } vm)
+            await vm.HandleHedgeDropAsync(Paths(e));
+    }
+
     private async void InjectorDrop(object sender, DragEventArgs e)
     {
         e.Handled = true;
