@@ -11,16 +11,9 @@ namespace AlraRen.Engine.EaEnhancement;
 /// </summary>
 public sealed class DashboardInjector
 {
-    private const string ResourceSuffix = "GarradexDashboard.mqh";
     private const string ObjectDeclaration = "CGarradexDashboard GARRADEX_Dashboard;";
 
-    public string LoadEmbeddedMqhSource()
-    {
-        var asm = typeof(DashboardInjector).Assembly;
-        string name = asm.GetManifestResourceNames().Single(n => n.EndsWith(ResourceSuffix, StringComparison.Ordinal));
-        using var reader = new StreamReader(asm.GetManifestResourceStream(name)!, Encoding.UTF8);
-        return reader.ReadToEnd().Replace("\r\n", "\n");
-    }
+    public string LoadEmbeddedMqhSource() => MoneyManagementInjector.LoadResource("GarradexDashboard.mqh");
 
     /// <summary>
     /// Maps the option bag of the portfolio ("portfolio") or money-management ("mm") panel to the
@@ -181,5 +174,5 @@ public sealed class DashboardInjector
 
     private static string Num(double v) => v.ToString("0.0###", CultureInfo.InvariantCulture);
 
-    private static string Esc(string v) => v.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", " ").Replace("\n", " ");
+    private static string Esc(string v) => MoneyManagementInjector.EscapeMqlString(v);
 }

@@ -25,13 +25,13 @@ public sealed class MetadataService
         {
             string file = Path.GetFileName(iconFilename.Trim());
             string path = string.Equals(iconPathMode, "local", StringComparison.OrdinalIgnoreCase) ? file : "\\Images\\" + file;
-            sb.Append("#property icon \"").Append(Escape(path)).Append("\"\n");
+            sb.Append("#property icon \"").Append(MoneyManagementInjector.EscapeMqlString(path)).Append("\"\n");
         }
 
         if (descriptionEnabled)
         {
             foreach (string line in NormalizeDescLines(descriptionLines, descriptionMode).Where(l => l.Length > 0))
-                sb.Append("#property description \"").Append(Escape(line)).Append("\"\n");
+                sb.Append("#property description \"").Append(MoneyManagementInjector.EscapeMqlString(line)).Append("\"\n");
         }
 
         return sb.ToString();
@@ -100,5 +100,4 @@ public sealed class MetadataService
     private static string Clean(string? line) =>
         Regex.Replace(line ?? string.Empty, @"[\r\n\t]+", " ").Trim();
 
-    private static string Escape(string value) => value.Replace("\\", "\\\\").Replace("\"", "\\\"");
 }

@@ -386,7 +386,7 @@ public sealed partial class MoneyManagementInjector
     /// <summary>
     /// Line breaks become spaces, so the value stays within a single-line #property string literal.
     /// </summary>
-    private static string EscapeMqlString(string value) =>
+    internal static string EscapeMqlString(string value) =>
         (value ?? string.Empty)
             .Replace("\\", "\\\\", StringComparison.Ordinal)
             .Replace("\"", "\\\"", StringComparison.Ordinal)
