@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using AlraRen.App.Services;
 using AlraRen.Engine.BuildCenter;
 using AlraRen.Engine.CollectionManager;
 using EAEnhancer.Licensing;
@@ -34,7 +36,7 @@ public class BuildCenterTests
     }
 
     /// <summary>Builds <paramref name="source"/> as "MyEa" with the given editor saved in Settings → Build Paths.</summary>
-    private static async Task<(EaBuildResult Result, CountingQuota Quota, string Out)> Build(string source, string editor)
+    private static async Task<(EaBuildResult Result, CountingQuota Quota, string Out)> Build(string source, string editor, IProgress<string>? progress = null)
     {
         var dir = Directory.CreateTempSubdirectory("alraren-build-").FullName;
         string mql5 = Directory.CreateDirectory(Path.Combine(dir, "MQL5")).FullName, output = Path.Combine(dir, "out");
@@ -42,7 +44,7 @@ public class BuildCenterTests
         await store.SaveAsync(new BuildPathSettings("", editor, mql5, output, true));
         var quota = new CountingQuota();
         var request = new EaBuildRequest(GeneratedEaArtifact.FromSource(EaSourceKind.Unknown, source, "MyEa.mq5"), false);
-        var result = await new BuildOrchestrator(quota, buildPaths: store).BuildAsync(request, Trial);
+        var result = await new BuildOrchestrator(quota, buildPaths: store).BuildAsync(request, Trial, progress: progress);
         return (result, quota, output);
     }
 
@@ -61,6 +63,22 @@ public class BuildCenterTests
         Assert.Equal((1, 1, 0), (quota.Reserved, quota.Committed, quota.Released));
         Assert.Equal(19, result.BuildsRemainingAfter);
         Assert.Empty(Staged().Except(before));
+    }
+
+    [Fact]
+    public async Task BuildStepsReachTheSessionAsTheEaEnhancerPassesItsProgress()
+    {
+        var session = new BuildCenterSessionState();
+        var steps = new ConcurrentQueue<string>();
+        var allThree = new TaskCompletionSource();
+        session.ProgressReported += (_, step) => { steps.Enqueue(step); if (steps.Count == 3) allThree.TrySetResult(); };
+
+        var (result, _, _) = await Build(Ea, StandIn(), session.CreateProgress());
+        await allThree.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(BuildStatus.Succeeded, result.Status);
+        Assert.Contains("Preparing isolated secure workspace…", steps);
+        Assert.Contains("Invoking MetaEditor compiler…", steps);
     }
 
     [Fact]

@@ -10,6 +10,9 @@ public sealed class BuildCenterSessionState
 {
     public event EventHandler? Changed;
 
+    /// <summary>Raised with each step a running build reports; Record then hands over its result.</summary>
+    public event EventHandler<string>? ProgressReported;
+
     public EaBuildResult? LastResult { get; private set; }
 
     public string LastModule { get; private set; } = string.Empty;
@@ -20,4 +23,10 @@ public sealed class BuildCenterSessionState
         LastModule = module;
         Changed?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>
+    /// The progress a module passes to BuildAsync. Made on the caller's (UI) thread, it raises
+    /// ProgressReported there.
+    /// </summary>
+    public IProgress<string> CreateProgress() => new Progress<string>(step => ProgressReported?.Invoke(this, step));
 }

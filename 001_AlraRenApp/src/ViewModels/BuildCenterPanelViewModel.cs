@@ -61,6 +61,8 @@ public partial class BuildCenterPanelViewModel : ObservableObject
         if (_buildSession != null)
         {
             _buildSession.Changed += OnBuildSessionChanged;
+            // A build started elsewhere shows its steps here until its result is recorded.
+            _buildSession.ProgressReported += (_, step) => SetProgress("Building", step);
             // A result already held by the session is replayed so a newly built panel shows the
             // last build and history.
             if (_buildSession.LastResult != null)

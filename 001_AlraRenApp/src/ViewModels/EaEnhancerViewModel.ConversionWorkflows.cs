@@ -576,6 +576,7 @@ public partial class EaEnhancerViewModel
                     new Engine.BuildCenter.EaBuildRequest(artifact, false),
                     _licenseManager?.Result,
                     _licenseManager?.StoredLicenseKey,
+                    progress: _buildSession?.CreateProgress(),
                     ct: PortfolioMerge.CompileOnlyOperationToken)
                 .ConfigureAwait(true);
             HasBuildDetails = true;

@@ -284,7 +284,7 @@ public partial class EaEnhancerViewModel : ObservableObject
         {
             var artifact = GeneratedEaArtifact.FromSource(EaSourceKind.Selnoto, code, Path.GetFileNameWithoutExtension(outputName));
             var result = await _buildService.BuildAsync(
-                new EaBuildRequest(artifact, showSource), _licenseManager.Result, _licenseManager.StoredLicenseKey, ct: token).ConfigureAwait(true);
+                new EaBuildRequest(artifact, showSource), _licenseManager.Result, _licenseManager.StoredLicenseKey, progress: _buildSession?.CreateProgress(), ct: token).ConfigureAwait(true);
             HasBuildDetails = true;
             _buildSession?.Record(result, "EA Enhancer");
             ViewBuildDetailsCommand.NotifyCanExecuteChanged();
