@@ -31,6 +31,18 @@ public class HedgingTests
         Assert.Equal(code.Count(c => c == '{'), code.Count(c => c == '}'));
     }
 
+    [Fact]
+    public void AnEaFileOverTheHedgeDropLimitIsRefusedByName()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("alraren-drop-").FullName, "Big.mq5");
+        using (var f = File.Create(path)) f.SetLength(8L * 1024 * 1024 + 1);
+
+        // The 8 MiB cap HandleHedgeDropAsync reads with; its message goes to the status line.
+        var ex = Assert.Throws<InvalidDataException>(() => AlraRen.Engine.Shared.BoundedFileReader.ReadAllText(path, 8L * 1024L * 1024L));
+
+        Assert.Contains("'Big.mq5' exceeds the 8 MiB", ex.Message);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

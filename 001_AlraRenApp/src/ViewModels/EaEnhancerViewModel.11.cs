@@ -152,61 +152,6 @@ public partial class EaEnhancerViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void SetHedgeSingleMode() => HedgeBulkMode = false;
-
-    [RelayCommand]
-    private void SetHedgeBulkMode() => HedgeBulkMode = true;
-
-    [RelayCommand]
-    private async Task BrowseHedgeFileAsync()
-    {
-        string[]? files = await _fileDialogs.BrowseMqlFilesAsync(multiSelect: false);
-        if (files is not null && files.Length > 0)
-        {
-            LoadHedgeFile(files[0]);
-        }
-        else
-        {
-            LogDebug("Hedge file selection cancelled.");
-        }
-    }
-
-    [RelayCommand]
-    private async Task BrowseBulkFilesAsync()
-    {
-        string[]? files = await _fileDialogs.BrowseMqlFilesAsync(multiSelect: true);
-        if (files is null || files.Length == 0)
-        {
-            LogDebug("Bulk hedge file selection cancelled.");
-            return;
-        }
-
-        // Paths that no longer exist are skipped. A path already in the list is not added again,
-        // comparing case-insensitively as Windows file names do.
-        foreach (string file in files.Where(File.Exists))
-        {
-            if (BulkFiles.Any(file2 => string.Equals(file2, file, StringComparison.OrdinalIgnoreCase)))
-            {
-                continue;
-            }
-
-            BulkFiles.Add(file);
-            // Each new file is imported into the bulk store right after it is added, one at a time
-            // in selection order.
-            await _bulkStore.ImportAsync(file);
-        }
-
-        NotifyHedgeToolStateChanged();
-    }
-
-    [RelayCommand]
-    private void ClearBulkFiles()
-    {
-        BulkFiles.Clear();
-        NotifyHedgeToolStateChanged();
-    }
-
-    [RelayCommand]
     private async Task UseHedgePastedTextAsync()
     {
         // Input that the injector handler claims is routed there and is not loaded as hedge

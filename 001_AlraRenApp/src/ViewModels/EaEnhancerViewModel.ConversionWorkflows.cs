@@ -505,28 +505,112 @@ public partial class EaEnhancerViewModel
         await LoadInjectorFileAsync(dlg.FileName);
     }
 
+    [RelayCommand]
+    private void SetHedgeSingleMode() => HedgeSingleMode = true;
+
+    [RelayCommand]
+    private void SetHedgeBulkMode() => HedgeSingleMode = false;
+
+    /// <summary>The mode decides which of the two hedge commands may run.</summary>
+    partial void OnHedgeSingleModeChanged(bool value)
+    {
+        ConvertHedgeCommand.NotifyCanExecuteChanged();
+        ProcessBulkCommand.NotifyCanExecuteChanged();
+    }
+
     /// <summary>
-    /// Queues .mq5 files dropped onto the hedge converter for bulk conversion, each with its
-    /// recognizer verdict; a path already queued is skipped.
+    /// Loads one .mq5 file into the single-file hedge converter, as a paste is loaded; a paste still
+    /// being recognized is superseded.
+    /// </summary>
+    [RelayCommand]
+    private async Task BrowseHedgeFileAsync()
+    {
+        OpenFileDialog dlg = new()
+        {
+            Filter = "MQL5 EA (*.mq5)|*.mq5|All files (*.*)|*.*"
+        };
+        if (dlg.ShowDialog() != true)
+            return;
+        long generation = Interlocked.Increment(ref _hedgeImportGeneration);
+        _hedgeImportCts?.Cancel();
+        try
+        {
+            var loaded = await ReadSingleMq5Async(dlg.FileName, "Only .mq5 files are accepted.", CancellationToken.None);
+            if (!loaded.Exists) { StatusMessage = $"Selected hedge input path is missing or is not a file: {dlg.FileName}"; return; }
+            if (!loaded.IsMq5) { StatusMessage = loaded.Source; return; }
+            string source = loaded.Source;
+            var recognition = await Task.Run(() => _selnotoRecognizer.Analyze(source));
+            // A newer paste or file load started during the awaits wins.
+            if (generation != _hedgeImportGeneration)
+                return;
+            // The old paste and the output of the previous source go, as RemoveHedgeFile drops them.
+            HedgeSourceText = string.Empty;
+            InvalidateHedgeOutput();
+            ApplyPastedHedgeRecognition(source, recognition);
+            HedgeFileName = loaded.Name;
+            HedgeFileSize = $"{loaded.Length:N0} bytes";
+            StatusMessage = recognition.IsRecognized
+                ? $"Loaded {loaded.Name}"
+                : $"Loaded {loaded.Name}, but it is not a recognizable SELNOTO Pro EA. Generation is blocked.";
+        }
+        catch (Exception ex)
+        {
+            if (generation == _hedgeImportGeneration)
+                StatusMessage = $"Hedge EA import failed: {ex.Message}";
+        }
+    }
+
+    [RelayCommand]
+    private async Task BrowseBulkFilesAsync()
+    {
+        OpenFileDialog dlg = new()
+        {
+            Filter = "MQL5 EA (*.mq5)|*.mq5|All files (*.*)|*.*",
+            Multiselect = true
+        };
+        if (dlg.ShowDialog() != true)
+            return;
+        await HandleHedgeDropAsync(dlg.FileNames);
+    }
+
+    /// <summary>Empties the bulk queue, so files that blocked a batch can be replaced.</summary>
+    [RelayCommand]
+    private void ClearBulkFiles()
+    {
+        BulkFiles.Clear();
+        ProcessBulkCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// Queues .mq5 files dropped onto the hedge converter (or chosen with Browse) for bulk
+    /// conversion, each with its recognizer verdict; a path already queued is skipped. A file that
+    /// cannot be read, or is over 8 MiB, queues none of them and is reported in the status.
     /// </summary>
     public async Task HandleHedgeDropAsync(IEnumerable<string> paths)
     {
         string[] files = (paths ?? []).Where(p => p.EndsWith(".mq5", StringComparison.OrdinalIgnoreCase) && File.Exists(p)
             && !BulkFiles.Any(b => string.Equals(b.FullPath, p, StringComparison.OrdinalIgnoreCase))).ToArray();
-        var items = await Task.Run(() => files.Select(path =>
+        try
         {
-            var recognition = _selnotoRecognizer.Analyze(BoundedFileReader.ReadAllText(path, 8L * 1024L * 1024L));
-            return new BulkFileItem(path, Path.GetFileName(path), new FileInfo(path).Length)
+            var items = await Task.Run(() => files.Select(path =>
             {
-                IsRecognized = recognition.IsRecognized,
-                RecognitionStatus = recognition.IsRecognized ? "recognized" : "not a SELNOTO Pro EA",
-            };
-        }).ToList());
-        foreach (var item in items)
-            BulkFiles.Add(item);
-        HedgeSingleMode = items.Count == 0 && HedgeSingleMode;
-        ProcessBulkCommand.NotifyCanExecuteChanged();
-        StatusMessage = $"{items.Count} file(s) queued for bulk hedge conversion.";
+                var recognition = _selnotoRecognizer.Analyze(BoundedFileReader.ReadAllText(path, 8L * 1024L * 1024L));
+                return new BulkFileItem(path, Path.GetFileName(path), new FileInfo(path).Length)
+                {
+                    IsRecognized = recognition.IsRecognized,
+                    RecognitionStatus = recognition.IsRecognized ? "recognized" : "not a SELNOTO Pro EA",
+                };
+            }).ToList());
+            foreach (var item in items)
+                BulkFiles.Add(item);
+            HedgeSingleMode = items.Count == 0 && HedgeSingleMode;
+            ProcessBulkCommand.NotifyCanExecuteChanged();
+            StatusMessage = $"{items.Count} file(s) queued for bulk hedge conversion.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Bulk hedge import failed: {ex.Message}";
+        }
     }
 
     /// <summary>Accepts one .mq5 file dropped onto the Injector surface.</summary>
