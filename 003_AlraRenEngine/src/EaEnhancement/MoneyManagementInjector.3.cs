@@ -310,11 +310,11 @@ public sealed partial class MoneyManagementInjector
     private static string PatchMartingaleEntryDirection(string code, IReadOnlyDictionary<string, object> options)
     {
         // Record the direction of each entry attempt in DoEntryTrade
-        // (g_nhs_mm_mart_last_dir: 1=Long, -1=Short, 0=none) so the
+        // (g_garradex_mm_mart_last_dir: 1=Long, -1=Short, 0=none) so the
         // per-direction martingale can scale long and short lots separately.
         if (!B(options, "mm_AllowMartingale", false)) return code;
         if (!B(options, "mm_MartSeparateByDir", true)) return code;
-        if (code.Contains("g_nhs_mm_mart_direction_hook", StringComparison.Ordinal)) return code;
+        if (code.Contains("g_garradex_mm_mart_direction_hook", StringComparison.Ordinal)) return code;
 
         // Anchor only on the DoEntryTrade definition line itself. The matching
         // call site StrategyTrader::DoEntryTrade(tradeDir) appears alone on its
@@ -326,8 +326,8 @@ public sealed partial class MoneyManagementInjector
         return re.Replace(
             code,
             "$1\n" +
-            "      // g_nhs_mm_mart_direction_hook: HTML mmMartSeparateByDir parity\n" +
-            "      g_nhs_mm_mart_last_dir = (tradeDir == TradeDirection_Long) ? 1 : ((tradeDir == TradeDirection_Short) ? -1 : 0);",
+            "      // g_garradex_mm_mart_direction_hook: HTML mmMartSeparateByDir parity\n" +
+            "      g_garradex_mm_mart_last_dir = (tradeDir == TradeDirection_Long) ? 1 : ((tradeDir == TradeDirection_Short) ? -1 : 0);",
             1);
     }
 

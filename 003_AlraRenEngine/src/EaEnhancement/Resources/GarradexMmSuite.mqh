@@ -14,6 +14,7 @@ input double NHS_MM_RiskPctBalance = {{RISK_BAL}};
 input int    NHS_MM_SLPtsBalance = {{SL_BAL}};
 input double NHS_MM_BaseEquity = {{BASE_EQ}};
 input double NHS_MM_BaseLotSize = {{BASE_LOT}};
+input int    NHS_MM_PropMode = {{PROP_MODE}};           // method 3: 0 linear, 1 square root of the equity ratio
 input double NHS_MM_MinLots = {{MIN_LOTS}};
 input double NHS_MM_MaxLots = {{MAX_LOTS}};
 input double NHS_MM_LotsIfNoMM = {{NO_MM}};
@@ -23,6 +24,9 @@ input double NHS_MM_MartLotsStart = {{MART_START}};
 input double NHS_MM_MartMultiplier = {{MART_MULT}};
 input int    NHS_MM_MartMaxSteps = {{MART_STEPS}};
 input bool   NHS_MM_MartSeparateByDir = {{MART_SEP}};
+input double NHS_MM_MartMaxRiskReset = {{MART_RISK_RESET}}; // back to step 0 when a step would risk more (account currency, 0 off)
+input int    NHS_MM_MartSlPtsFallback = {{MART_SL_FALLBACK}}; // stop in points for that risk when the entry has none
+input int    NHS_MM_MartScopeMode = {{MART_SCOPE}};      // 0 per strategy, 1 one step for the whole portfolio
 input bool   NHS_MM_IncreaseAfterWin = {{WIN}};
 input bool   NHS_MM_IncreaseAfterLoss = {{LOSS}};
 input group "GARRADEX Entry gates"
@@ -41,10 +45,11 @@ input int    NHS_ConsecHalt_MaxLosses = {{CONSEC_MAX}};
 input bool   NHS_DailyTradeLimit_Enable = {{TRADELIMIT}};
 input int    NHS_DailyTradeLimit_Max = {{TRADELIMIT_MAX}};
 input bool   NHS_Cooldown_Enable = {{COOLDOWN}};
-input int    NHS_Cooldown_Minutes = {{COOLDOWN_MIN}};
+input int    NHS_Cooldown_Secs = {{COOLDOWN_SECS}};
 input bool   NHS_News_Enable = {{NEWS}};
 input bool   NHS_NewsNamed_Enable = {{NEWSNAMED}};
-input int    NHS_News_MinutesAround = {{NEWS_MIN}};
+input int    NHS_News_MinutesBefore = {{NEWS_BEFORE}};
+input int    NHS_News_MinutesAfter = {{NEWS_AFTER}};
 input bool   NHS_TestOpenPricesOnly = {{TEST_OPEN_PRICES}};
 input group "GARRADEX Global exits"
 input bool   ENH_GlobalNBarsExit_Enable = {{NBARS}};
@@ -88,7 +93,13 @@ bool GARRADEX_TickCache()
   }
 bool NHS_TickCache() { return GARRADEX_TickCache(); }
 
-int      g_garradex_mm_mart_step = 0;
+#ifdef PORTFOLIO_SIZE
+#define GARRADEX_MM_MART_ROWS PORTFOLIO_SIZE
+#else
+#define GARRADEX_MM_MART_ROWS 1
+#endif
+// Martingale steps by strategy (one row under scope 1) and direction (long, short; one column when not separated).
+int      g_garradex_mm_mart_step[GARRADEX_MM_MART_ROWS][2];
 int      g_garradex_mm_mart_last_dir = 0;
 int      g_garradex_consec_losses = 0;
 int      g_garradex_trades_today = 0;
@@ -109,15 +120,28 @@ double GARRADEX_MM_NormalizeLots(double lots)
    return MathMin(lots, MathMin(NHS_MM_MaxLots, SymbolInfoDouble(_Symbol, SYMBOL_VOLUME_MAX)));
   }
 
-double GARRADEX_MM_RiskLots(double riskPct, double base, int slPts)
+// Money one lot loses over slPts points; 0 when the symbol gives no tick value.
+double GARRADEX_MM_LossPerLot(int slPts)
   {
    double tickValue = SymbolInfoDouble(_Symbol, SYMBOL_TRADE_TICK_VALUE);
    double tickSize = SymbolInfoDouble(_Symbol, SYMBOL_TRADE_TICK_SIZE);
-   if(slPts <= 0 || tickValue <= 0 || tickSize <= 0)
+   return slPts > 0 && tickValue > 0 && tickSize > 0 ? slPts * _Point / tickSize * tickValue : 0;
+  }
+
+double GARRADEX_MM_RiskLots(double riskPct, double base, int slPts)
+  {
+   double lossPerLot = GARRADEX_MM_LossPerLot(slPts);
+   if(lossPerLot <= 0)
       return NHS_MM_LotsIfNoMM;
-   double lossPerLot = slPts * _Point / tickSize * tickValue;
    return base * riskPct / 100.0 / lossPerLot;
   }
+
+// The martingale row of a strategy: its own under scope 0, the shared one under scope 1.
+int GARRADEX_MM_MartRow(int strategy)
+  {
+   return NHS_MM_MartScopeMode == 0 && strategy >= 0 && strategy < GARRADEX_MM_MART_ROWS ? strategy : 0;
+  }
+int GARRADEX_MM_MartCol(int dir) { return NHS_MM_MartSeparateByDir && dir < 0 ? 1 : 0; }
 
 double NHS_MM_ComputeLot(int stopLossPts = 0)
   {
@@ -129,9 +153,23 @@ double NHS_MM_ComputeLot(int stopLossPts = 0)
    else if(NHS_MM_Method == 2)
       lots = GARRADEX_MM_RiskLots(NHS_MM_RiskPctBalance, AccountInfoDouble(ACCOUNT_BALANCE), stopLossPts > 0 ? stopLossPts : NHS_MM_SLPtsBalance);
    else if(NHS_MM_Method == 3 && NHS_MM_BaseEquity > 0)
-      lots = NHS_MM_BaseLotSize * AccountInfoDouble(ACCOUNT_EQUITY) / NHS_MM_BaseEquity;
-   if(NHS_MM_AllowMartingale && g_garradex_mm_mart_step > 0)
-      lots = NHS_MM_MartLotsStart * MathPow(NHS_MM_MartMultiplier, MathMin(g_garradex_mm_mart_step, NHS_MM_MartMaxSteps));
+     {
+      double ratio = AccountInfoDouble(ACCOUNT_EQUITY) / NHS_MM_BaseEquity;
+      lots = NHS_MM_BaseLotSize * (NHS_MM_PropMode == 1 ? MathSqrt(ratio) : ratio);
+     }
+   int row = 0, col = GARRADEX_MM_MartCol(g_garradex_mm_mart_last_dir);
+#ifdef PORTFOLIO_SIZE
+   row = GARRADEX_MM_MartRow(g_activeStrategyIndex);
+#endif
+   if(NHS_MM_AllowMartingale && g_garradex_mm_mart_step[row][col] > 0)
+     {
+      double martLots = NHS_MM_MartLotsStart * MathPow(NHS_MM_MartMultiplier, MathMin(g_garradex_mm_mart_step[row][col], NHS_MM_MartMaxSteps));
+      double risk = martLots * GARRADEX_MM_LossPerLot(stopLossPts > 0 ? stopLossPts : NHS_MM_MartSlPtsFallback);
+      if(NHS_MM_MartMaxRiskReset > 0 && risk > NHS_MM_MartMaxRiskReset)
+         g_garradex_mm_mart_step[row][col] = 0;
+      else
+         lots = martLots;
+     }
    if(NHS_LotCap_Enable)
       lots = MathMin(lots, NHS_LotCap_Max);
    return GARRADEX_MM_NormalizeLots(lots);
@@ -150,7 +188,7 @@ void GARRADEX_DayRoll()
   }
 
 // The last closed deal of this EA's magic range, for the trade-update hooks.
-bool GARRADEX_LastClosedDeal(double &profit)
+bool GARRADEX_LastClosedDeal(double &profit, int &strategy, int &dir)
   {
    if(!HistorySelect(TimeCurrent() - 86400 * 7, TimeCurrent()))
       return false;
@@ -163,6 +201,12 @@ bool GARRADEX_LastClosedDeal(double &profit)
          return false;
       g_garradex_last_deal = deal;
       profit = HistoryDealGetDouble(deal, DEAL_PROFIT) + HistoryDealGetDouble(deal, DEAL_SWAP) + HistoryDealGetDouble(deal, DEAL_COMMISSION);
+      // A selling exit closes a long position.
+      dir = HistoryDealGetInteger(deal, DEAL_TYPE) == DEAL_TYPE_SELL ? 1 : -1;
+      strategy = 0;
+#ifdef PORTFOLIO_SIZE
+      strategy = (int)(HistoryDealGetInteger(deal, DEAL_MAGIC) - Base_Magic_Number);
+#endif
       return true;
      }
    return false;
@@ -171,10 +215,12 @@ bool GARRADEX_LastClosedDeal(double &profit)
 void NHS_MM_OnTradeUpdate()
   {
    double profit;
-   if(!GARRADEX_LastClosedDeal(profit))
+   int strategy, dir;
+   if(!GARRADEX_LastClosedDeal(profit, strategy, dir))
       return;
+   int row = GARRADEX_MM_MartRow(strategy), col = GARRADEX_MM_MartCol(dir);
    bool step = (profit < 0 && NHS_MM_IncreaseAfterLoss) || (profit > 0 && NHS_MM_IncreaseAfterWin);
-   g_garradex_mm_mart_step = step ? MathMin(g_garradex_mm_mart_step + 1, NHS_MM_MartMaxSteps) : 0;
+   g_garradex_mm_mart_step[row][col] = step ? MathMin(g_garradex_mm_mart_step[row][col] + 1, NHS_MM_MartMaxSteps) : 0;
    g_garradex_consec_losses = profit < 0 ? g_garradex_consec_losses + 1 : 0;
   }
 void GARRADEX_MM_OnTradeUpdate() { NHS_MM_OnTradeUpdate(); }
@@ -212,7 +258,7 @@ void NHS_DailyTradeLimit_TradeUpdate() { GARRADEX_DayRoll(); g_garradex_trades_t
 void GARRADEX_DailyTradeLimit_TradeUpdate() { NHS_DailyTradeLimit_TradeUpdate(); }
 
 bool NHS_Cooldown_OK() { return !NHS_Cooldown_Enable || TimeCurrent() >= g_garradex_cooldown_until; }
-void NHS_Cooldown_Trigger() { g_garradex_cooldown_until = TimeCurrent() + NHS_Cooldown_Minutes * 60; }
+void NHS_Cooldown_Trigger() { g_garradex_cooldown_until = TimeCurrent() + NHS_Cooldown_Secs; }
 void GARRADEX_Cooldown_Trigger() { NHS_Cooldown_Trigger(); }
 
 // High-impact events of the symbol's currencies from the terminal's economic calendar.
@@ -220,13 +266,12 @@ bool GARRADEX_NewsNear()
   {
    MqlCalendarValue values[];
    datetime now = TimeCurrent();
-   int span = NHS_News_MinutesAround * 60;
    string currencies[2];
    currencies[0] = SymbolInfoString(_Symbol, SYMBOL_CURRENCY_BASE);
    currencies[1] = SymbolInfoString(_Symbol, SYMBOL_CURRENCY_PROFIT);
    for(int c = 0; c < 2; c++)
      {
-      if(CalendarValueHistory(values, now - span, now + span, NULL, currencies[c]) <= 0)
+      if(CalendarValueHistory(values, now - NHS_News_MinutesAfter * 60, now + NHS_News_MinutesBefore * 60, NULL, currencies[c]) <= 0)
          continue;
       for(int i = 0; i < ArraySize(values); i++)
         {
