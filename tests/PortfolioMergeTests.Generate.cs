@@ -50,6 +50,7 @@ public partial class PortfolioMergeTests
             "ADVANCED PORTFOLIO ENHANCEMENTS", "enum ENUM_DD_COOLDOWN_MODE", "input bool   GARRADEX_Dash_Enable",
             "void OnTimer()", "int OnInit()", "class ActionTrade\n");
         Assert.Equal(2, Regex.Matches(code, Regex.Escape("EntryAmount = GARRADEX_MM_ComputeLot();")).Count);
+        Assert.Equal([], MoneyManagementTests.Undeclared(code));
     }
 
     [Fact]

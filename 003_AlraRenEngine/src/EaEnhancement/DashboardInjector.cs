@@ -12,6 +12,8 @@ namespace AlraRen.Engine.EaEnhancement;
 public sealed class DashboardInjector
 {
     private const string ObjectDeclaration = "CGarradexDashboard GARRADEX_Dashboard;";
+    private const string EntriesAllowed =
+        "bool GARRADEX_Dash_EntriesAllowed() { return !GARRADEX_Dash_Enable || !GARRADEX_Dashboard.Killed(); }\n";
 
     public string LoadEmbeddedMqhSource() => MoneyManagementInjector.LoadResource("GarradexDashboard.mqh");
 
@@ -76,8 +78,22 @@ public sealed class DashboardInjector
         return sb.ToString();
     }
 
-    /// <summary>The inlined library and its one global object.</summary>
-    public string EmitDashImpl(string mqhSource) => mqhSource.TrimEnd() + "\n" + ObjectDeclaration + "\n";
+    /// <summary>The inlined library, its one global object and the kill-switch check the entry gate calls.</summary>
+    public string EmitDashImpl(string mqhSource) => mqhSource.TrimEnd() + "\n" + ObjectDeclaration + "\n" + EntriesAllowed;
+
+    /// <summary>
+    /// Stops new entries while the panel's kill switch is on: the check goes before the first line
+    /// <c>bool response = actionTrade.ManageOrderSend(…)</c>, or else the first bare
+    /// <c>actionTrade.ManageOrderSend(…)</c>, where the enhancement gate sits.
+    /// </summary>
+    public string GateEntries(string code)
+    {
+        const string gate = "if(!GARRADEX_Dash_EntriesAllowed()) { Print(\"[GARRADEX_Dash] Entry blocked by the kill switch.\"); return; }\n";
+        var send = Regex.Match(code, @"^(?<indent>[ \t]*)bool\s+response\s*=\s*actionTrade\.ManageOrderSend\([^;]+\);", RegexOptions.Multiline);
+        if (!send.Success)
+            send = Regex.Match(code, @"^(?<indent>[ \t]*)actionTrade\.ManageOrderSend\([^;]+\);", RegexOptions.Multiline);
+        return send.Success ? code.Insert(send.Index, send.Groups["indent"].Value + gate) : code;
+    }
 
     /// <summary>Statements for the end of OnInit: start the panel with the strategy names and its timer.</summary>
     public string EmitOnInitWiring(string target, IEnumerable<string?> strategyNames, DashboardSettings s)
@@ -101,9 +117,9 @@ public sealed class DashboardInjector
 
     /// <summary>
     /// Single-EA wiring by text surgery: inputs after the last input line, the library before
-    /// OnInit, the start before OnInit's last return, the stop at the top of OnDeinit, and OnTimer /
-    /// OnChartEvent added or joined to existing ones. A source that already holds the panel is
-    /// returned unchanged.
+    /// OnInit, the start before OnInit's last return, the stop at the top of OnDeinit, OnTimer /
+    /// OnChartEvent added or joined to existing ones, and the kill-switch gate before the entry. A
+    /// source that already holds the panel is returned unchanged.
     /// </summary>
     public string DashInject(string source, DashboardSettings s, string mqhSource, string target, IEnumerable<string> strategyLabels)
     {
@@ -133,7 +149,7 @@ public sealed class DashboardInjector
 
         code = JoinHandler(code, @"void\s+OnTimer\s*\(\s*(?:void)?\s*\)\s*\{", "\n   if(GARRADEX_Dash_Enable) GARRADEX_Dashboard.OnTimer();", EmitOnTimerWiring());
         code = JoinHandler(code, @"void\s+OnChartEvent\s*\([^)]*\)\s*\{", "\n   if(GARRADEX_Dash_Enable) GARRADEX_Dashboard.OnChartEvent(id,lparam,dparam,sparam);", EmitOnChartEventWiring());
-        return code;
+        return GateEntries(code);
     }
 
     private static string JoinHandler(string code, string pattern, string call, string whole)

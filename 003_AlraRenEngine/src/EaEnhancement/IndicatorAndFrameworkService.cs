@@ -836,6 +836,10 @@ public sealed class IndicatorAndFrameworkService
         {
             rawCode = _mmInjector.ApplyPortfolioRuntimeHooks(rawCode, opts.EnhancementOptions ?? new Dictionary<string, object>(), opts.AdvancedEnhancements);
         }
+        if (dashEnableEarly)
+        {
+            rawCode = _dashboard.GateEntries(rawCode);
+        }
         rawCode = _mmInjector.PatchHUDDisable(rawCode);
         rawCode = Mql5TradeSafetyPatcher.Patch(rawCode);
 
