@@ -34,14 +34,14 @@ public class BuildCenterTests
     }
 
     /// <summary>Builds <paramref name="source"/> as "MyEa" with the given editor saved in Settings → Build Paths.</summary>
-    private static async Task<(EaBuildResult Result, CountingQuota Quota, string Out)> Build(string source, string editor)
+    private static async Task<(EaBuildResult Result, CountingQuota Quota, string Out)> Build(string source, string editor, params BuildResource[] resources)
     {
         var dir = Directory.CreateTempSubdirectory("alraren-build-").FullName;
         string mql5 = Directory.CreateDirectory(Path.Combine(dir, "MQL5")).FullName, output = Path.Combine(dir, "out");
         var store = new BuildPathSettingsStore(new JsonConfigPersistence(Path.Combine(dir, "settings.json")));
         await store.SaveAsync(new BuildPathSettings("", editor, mql5, output, true));
         var quota = new CountingQuota();
-        var request = new EaBuildRequest(GeneratedEaArtifact.FromSource(EaSourceKind.Unknown, source, "MyEa.mq5"), false);
+        var request = new EaBuildRequest(GeneratedEaArtifact.FromSource(EaSourceKind.Unknown, source, "MyEa.mq5", resources), false);
         var result = await new BuildOrchestrator(quota, buildPaths: store).BuildAsync(request, Trial);
         return (result, quota, output);
     }
@@ -75,6 +75,19 @@ public class BuildCenterTests
         Assert.Contains("Result: 1 errors, 0 warnings", result.CompilerOutput);
         Assert.False(Directory.Exists(output) && Directory.EnumerateFiles(output).Any());
         Assert.Equal((1, 0, 1), (quota.Reserved, quota.Committed, quota.Released));
+    }
+
+    [Fact]
+    public async Task AnIconFileIsFoundOnlyWhenTheBuildStagesIt()
+    {
+        var source = "#property icon \"logo.ico\"\r\n" + Ea;
+
+        var (missing, _, _) = await Build(source, StandIn());
+        var (staged, _, _) = await Build(source, StandIn(), new BuildResource("logo.ico", [0, 0, 1, 0]));
+
+        var d = Assert.Single(missing.Diagnostics);
+        Assert.Equal((BuildStatus.Failed, "Error", 1, 17, "can't open \"logo.ico\" icon file"), (missing.Status, d.Severity, d.Line, d.Column, d.Message));
+        Assert.Equal(BuildStatus.Succeeded, staged.Status);
     }
 
     [Fact]

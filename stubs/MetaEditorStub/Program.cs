@@ -1,8 +1,9 @@
 // Stands in for MetaEditor64.exe, MetaTrader 5's MQL5 compiler, which does not run here.
 // Usage as MetaEditorCompilationService starts it: MetaEditor64 /compile:<file.mq5> [/inc:<MQL5 dir>] /log:<file.log>
-// It checks the given source (unbalanced (), [] and {} outside comments and strings, #include files
-// that cannot be found, integer variables initialised with a fractional constant), writes the log as
-// MetaEditor does (UTF-16LE with BOM, CRLF, "file(line,col) : error|warning N: text", "Result: …"),
+// It checks the given source (unbalanced (), [] and {} outside comments and strings, #include and
+// #property icon files that cannot be found, integer variables initialised with a fractional
+// constant), writes the log as MetaEditor does (UTF-16LE with BOM, CRLF,
+// "file(line,col) : error|warning N: text", "Result: …"),
 // and only when it found no error writes <name>.ex5 beside the source: a marker file (header and the
 // SHA-512 of the source), not a runnable program. Exit code 0 without errors, 1 with errors.
 using System.Diagnostics;
@@ -68,7 +69,7 @@ for (var i = 0; i < text.Length; i++)
 }
 foreach (var (ch, at) in open.Reverse()) { var (l, col) = Pos(at); Report(l, col, true, 141, $"'{ch}' - unbalanced parentheses"); }
 
-// #include files, and integer variables given a fractional constant.
+// #include and #property icon files, and integer variables given a fractional constant.
 var lines = text.Split('\n');
 for (var i = 0; i < lines.Length; i++)
 {
@@ -79,6 +80,15 @@ for (var i = 0; i < lines.Length; i++)
         var found = File.Exists(Path.Combine(include, "Include", name))
             || inc.Groups[1].Value == "\"" && File.Exists(Path.Combine(Path.GetDirectoryName(source) ?? "", name));
         if (!found) Report(i + 1, inc.Index + 1, true, 106, $"can't open \"{inc.Groups[2].Value}\" include file");
+    }
+    // A leading backslash names a file under the MQL5 folder, any other path one beside the source.
+    var icon = Regex.Match(lines[i], @"^\s*#property\s+icon\s+""((?:[^""\\]|\\.)+)""");
+    if (icon.Success)
+    {
+        var name = icon.Groups[1].Value.Replace(@"\\", @"\");
+        var file = name.TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
+        if (!File.Exists(Path.Combine(name.StartsWith('\\') ? include : Path.GetDirectoryName(source) ?? "", file)))
+            Report(i + 1, icon.Groups[1].Index + 1, true, 105, $"can't open \"{name}\" icon file");
     }
     foreach (Match m in Regex.Matches(lines[i], @"\b(?:int|long|short|char|uint|ulong|ushort|uchar)\s+\w+\s*=\s*(\d+\.\d+)"))
         Report(i + 1, m.Groups[1].Index + 1, false, 41, "truncation of constant value");

@@ -240,7 +240,8 @@ public partial class EaEnhancerViewModel : ObservableObject
                         HasInjectorOutput = has;
                 },
                 token,
-                forceServerCompile: true);
+                forceServerCompile: true,
+                resources: await BuildIconResourcesAsync(token).ConfigureAwait(true));
             token.ThrowIfCancellationRequested();
             // The same staleness check runs again after publishing, because the source or options
             // can change while the build is in progress.

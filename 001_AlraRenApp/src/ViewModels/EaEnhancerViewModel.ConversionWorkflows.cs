@@ -571,7 +571,8 @@ public partial class EaEnhancerViewModel
 
             string outputName = Path.GetFileNameWithoutExtension(handoff.FileName);
             var artifact = Engine.BuildCenter.GeneratedEaArtifact.FromSource(
-                Engine.BuildCenter.EaSourceKind.Selnoto, handoff.Source, outputName);
+                Engine.BuildCenter.EaSourceKind.Selnoto, handoff.Source, outputName,
+                await BuildIconResourcesAsync(PortfolioMerge.CompileOnlyOperationToken, PortfolioMerge).ConfigureAwait(true));
             var result = await _buildService.BuildAsync(
                     new Engine.BuildCenter.EaBuildRequest(artifact, false),
                     _licenseManager?.Result,

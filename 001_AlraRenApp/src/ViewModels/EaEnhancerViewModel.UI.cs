@@ -152,13 +152,14 @@ public partial class EaEnhancerViewModel
         StatusMessage = "Icon cleared.";
     }
 
-    private async Task<IReadOnlyList<BuildResource>> BuildIconResourcesAsync(CancellationToken cancellationToken)
+    /// <summary>The injector's icon, or the portfolio's when <paramref name="portfolio"/> is given.</summary>
+    private async Task<IReadOnlyList<BuildResource>> BuildIconResourcesAsync(CancellationToken cancellationToken, PortfolioMergeViewModel? portfolio = null)
     {
         // Properties are copied to locals before Task.Run so the background work never reads
         // view-model state off the UI thread.
-        var enabled = MmIconEnable;
-        var src = MmIconSourcePath;
-        var configuredName = MmIconFilename;
+        var enabled = portfolio?.MetadataIconEnabled ?? MmIconEnable;
+        var src = portfolio?.MetadataIconSourcePath ?? MmIconSourcePath;
+        var configuredName = portfolio?.MetadataIconFilename ?? MmIconFilename;
 
         if (!enabled || string.IsNullOrWhiteSpace(src))
             return Array.Empty<BuildResource>();

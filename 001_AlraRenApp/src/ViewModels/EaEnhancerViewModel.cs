@@ -261,7 +261,8 @@ public partial class EaEnhancerViewModel : ObservableObject
         CancellationToken token,
         bool forceServerCompile = false,
         bool applyProtectedOutputState = true,
-        bool mayAlreadyBeVisibleOnFailure = true)
+        bool mayAlreadyBeVisibleOnFailure = true,
+        IReadOnlyList<BuildResource>? resources = null)
     {
         bool showSource = CanExportSource;
         setOutput(showSource ? code : string.Empty);
@@ -282,7 +283,7 @@ public partial class EaEnhancerViewModel : ObservableObject
         }
         else
         {
-            var artifact = GeneratedEaArtifact.FromSource(EaSourceKind.Selnoto, code, Path.GetFileNameWithoutExtension(outputName));
+            var artifact = GeneratedEaArtifact.FromSource(EaSourceKind.Selnoto, code, Path.GetFileNameWithoutExtension(outputName), resources);
             var result = await _buildService.BuildAsync(
                 new EaBuildRequest(artifact, showSource), _licenseManager.Result, _licenseManager.StoredLicenseKey, ct: token).ConfigureAwait(true);
             HasBuildDetails = true;
