@@ -63,4 +63,19 @@ public partial class PortfolioMergeTests
         var ex = Assert.Throws<InvalidOperationException>(() => service.Generate(files, new PortfolioGenerateOptions()));
         Assert.Equal("Cannot extract GetStrategy from B.mq5", ex.Message);
     }
+
+    [Fact]
+    public void TheGeneratedPortfolioIsRecognizedAndProtected()
+    {
+        var code = new IndicatorAndFrameworkService().Generate(Import(Samples.SecondEa), new PortfolioGenerateOptions());
+        var service = ProtectionTests.Activated();
+        var options = new Dictionary<string, object?>();
+        var target = CommercialEaProtectionAdapter.Analyze(code, new SelnotoMql5EaRecognizer());
+
+        Assert.True(target.Recognized, string.Join(" ", target.Diagnostics));
+        var block = service.ProtBuildProtectionBlock("123456", "Portfolio", "MONTHLY", 2_000_000_000, service.RName("nonce", "8"), "Lic", options);
+        Assert.Matches(@"int OnInit\(\)\s*\{\s*if\(!ProtCheckInit\(\)\) return\(INIT_FAILED\);",
+            CommercialEaProtectionAdapter.Inject(service, target, code, block, "Lic", "Portfolio", options).Code);
+        Assert.False(new SelnotoMql5EaRecognizer().Analyze(code.Replace("class StrategyManager {", "class StrategyRouter {")).IsRecognized);
+    }
 }

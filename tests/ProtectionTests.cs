@@ -6,7 +6,7 @@ namespace AlraRen.Tests;
 
 public class ProtectionTests
 {
-    private static ProtectionService Activated(string passphrase = "correct horse 42")
+    internal static ProtectionService Activated(string passphrase = "correct horse 42")
     {
         var service = new ProtectionService();
         service.ProtActivateIdentity("Acme", passphrase, "0011aabb", new EaEnhancementState());

@@ -93,9 +93,14 @@ public partial class EaEnhancerViewModel : ObservableObject
         SavePortfolioOutputCommand.NotifyCanExecuteChanged();
         CopyPortfolioOutputCommand.NotifyCanExecuteChanged();
         ToggleProtectionOutputCommand.NotifyCanExecuteChanged();
+        SaveProtectionOutputCommand.NotifyCanExecuteChanged();
+        CopyProtectionOutputCommand.NotifyCanExecuteChanged();
+        CopyProtectionPreviewCommand.NotifyCanExecuteChanged();
+        ToggleProtectionPreviewCommand.NotifyCanExecuteChanged();
         SendHedgeToProtectionCommand.NotifyCanExecuteChanged();
         SendInjectorToProtectionCommand.NotifyCanExecuteChanged();
         ProcessBulkCommand.NotifyCanExecuteChanged();
+        ExportBulkZipCommand.NotifyCanExecuteChanged();
         MergePortfolioCommand.NotifyCanExecuteChanged();
         GenerateProtectionPreviewCommand.NotifyCanExecuteChanged();
         InjectProtectionCommand.NotifyCanExecuteChanged();
