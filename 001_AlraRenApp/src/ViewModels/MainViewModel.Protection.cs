@@ -34,22 +34,48 @@ public partial class EaEnhancerViewModel
         nameof(ProtectionLayer6), nameof(ProtectionLayer7), nameof(ProtectionLayer8), nameof(ProtectionLayer9), nameof(ProtectionLayer10),
     };
 
+    /// <summary>Settings key (<see cref="_configPersistence"/>) of the salt kept across starts.</summary>
+    private const string ProtectionSaltKey = "prot-salt";
+
     /// <summary>
-    /// Replaces the constructor's random salt with the salt of the stored active identity, if any,
-    /// then marks the salt ready for activation and regeneration.
+    /// Replaces the constructor's random salt with the salt kept in the settings; on the first
+    /// start the random salt is kept there instead. Then marks the salt ready for activation and
+    /// regeneration.
     /// </summary>
     private async Task InitializeProtectionSaltAsync()
     {
         try
         {
-            var identity = await Task.Run(_protection.ProtGetActiveIdentityState).ConfigureAwait(true);
-            if (!string.IsNullOrWhiteSpace(identity?.Salt)) ProtectionSalt = identity.Salt;
+            var stored = await _configPersistence.LoadAsync<string>(ProtectionSaltKey).ConfigureAwait(true);
+            if (!string.IsNullOrWhiteSpace(stored)) ProtectionSalt = stored;
+            else await _configPersistence.SaveAsync(ProtectionSaltKey, ProtectionSalt).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
             AlraRen.Engine.Shared.CrashBreadcrumbs.Mark("EaEnhancer.InitializeProtectionSalt", ex.Message);
         }
         ProtectionSaltReady = true;
+    }
+
+    /// <summary>
+    /// Once the kept salt is loaded, a new salt (regenerated, from an imported JWK or a loaded
+    /// configuration) replaces it in the settings, so the next start derives the same identity.
+    /// </summary>
+    partial void OnProtectionSaltChanged(string value)
+    {
+        if (ProtectionSaltReady) _ = SaveProtectionSaltAsync(value);
+    }
+
+    private async Task SaveProtectionSaltAsync(string salt)
+    {
+        try
+        {
+            await _configPersistence.SaveAsync(ProtectionSaltKey, salt).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Protection salt could not be kept for the next start: " + ex.Message;
+        }
     }
 
     /// <summary>A ledger is accepted only when every record has an Id and a code, and no Id repeats.</summary>
@@ -237,6 +263,7 @@ public partial class EaEnhancerViewModel
             _protectionState.Status = imported.Status;
             ProtectionIdentityLoaded = _protectionState.IdentityLoaded;
             ProtectionBrand = _protectionState.Brand;
+            if (!string.IsNullOrWhiteSpace(imported.Salt)) ProtectionSalt = imported.Salt;
             ProtectionLicensorId = _protectionState.LicensorId;
             ProtectionIdentityStatus = _protectionState.Status;
             // Output built under the old identity is dropped, and so is the old renewal code,
