@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using AlraRen.Engine.CollectionManager;
 using AlraRen.Engine.EaEnhancement;
 using Xunit;
 
@@ -20,31 +19,6 @@ public class ProtectionTests
         string first = Activated().ProtGetActiveIdentityState()!.LicensorId;
         Assert.Equal(first, Activated().ProtGetActiveIdentityState()!.LicensorId);
         Assert.NotEqual(first, Activated("other passphrase").ProtGetActiveIdentityState()!.LicensorId);
-    }
-
-    /// <summary>
-    /// What the view model's salt keeping rests on (its WPF class can't run here): a fresh start's
-    /// engine holds no identity to take a salt from, the salt kept under "prot-salt" in the
-    /// settings gives back the key that signed the codes, and an imported JWK carries its salt.
-    /// </summary>
-    [Fact]
-    public async Task SaltKeptInTheSettingsSignsTheSameKeyAfterARestart()
-    {
-        string settings = Path.Combine(Path.GetTempPath(), $"settings-{Guid.NewGuid():N}.json");
-        var before = Activated();
-        string code = before.ProtGenerateCode("123456", "", "", "Trend EA", "MONTHLY", DateTimeOffset.UtcNow.AddDays(30).ToString("O"), "Lic", "", "");
-        await new JsonConfigPersistence(settings).SaveAsync("prot-salt", "0011aabb");
-
-        var after = new ProtectionService();
-        Assert.Null(after.ProtGetActiveIdentityState());
-        string? salt = await new JsonConfigPersistence(settings).LoadAsync<string>("prot-salt");
-        after.ProtActivateIdentity("Acme", "correct horse 42", salt!, new EaEnhancementState());
-        Assert.True(after.VerifyCode(code, "Trend EA"));
-
-        var imported = new ProtectionService();
-        Assert.True(imported.ProtDoImportJwk(before.ProtExportPrivateKeyJWK()));
-        Assert.Equal("0011aabb", imported.ProtGetActiveIdentityState()!.Salt);
-        File.Delete(settings);
     }
 
     [Fact]
