@@ -82,17 +82,13 @@ public sealed class DashboardInjector
     public string EmitDashImpl(string mqhSource) => mqhSource.TrimEnd() + "\n" + ObjectDeclaration + "\n" + EntriesAllowed;
 
     /// <summary>
-    /// Stops new entries while the panel's kill switch is on: the check goes before the first line
-    /// <c>bool response = actionTrade.ManageOrderSend(…)</c>, or else the first bare
-    /// <c>actionTrade.ManageOrderSend(…)</c>, where the enhancement gate sits.
+    /// Stops new entries while the panel's kill switch is on: the check goes where the enhancement
+    /// gate sits, before the first order send.
     /// </summary>
     public string GateEntries(string code)
     {
         const string gate = "if(!GARRADEX_Dash_EntriesAllowed()) { Print(\"[GARRADEX_Dash] Entry blocked by the kill switch.\"); return; }\n";
-        var send = Regex.Match(code, @"^(?<indent>[ \t]*)bool\s+response\s*=\s*actionTrade\.ManageOrderSend\([^;]+\);", RegexOptions.Multiline);
-        if (!send.Success)
-            send = Regex.Match(code, @"^(?<indent>[ \t]*)actionTrade\.ManageOrderSend\([^;]+\);", RegexOptions.Multiline);
-        return send.Success ? code.Insert(send.Index, send.Groups["indent"].Value + gate) : code;
+        return MoneyManagementInjector.InsertBeforeFirstOrderSend(code, gate);
     }
 
     /// <summary>Statements for the end of OnInit: start the panel with the strategy names and its timer.</summary>

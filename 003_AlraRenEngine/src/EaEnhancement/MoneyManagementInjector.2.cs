@@ -150,29 +150,7 @@ public sealed partial class MoneyManagementInjector
             if (hATRTSL)
                 gate.AppendLine("if(GARRADEX_ATRTSL_Enable) trlStop=GARRADEX_ATRTSL_DynamicPoints(trlStop);");
 
-            var rxResp = new Regex(
-                @"(?<indent>\s*)bool\s+response\s*=\s*actionTrade\.ManageOrderSend\((?<args>[^;]+)\);",
-                RegexOptions.CultureInvariant);
-
-            string before = code;
-            // Only the first order send gets the gate (count 1). The gate text is placed after the
-            // captured indentation, and the matched call is trimmed so its own indentation is not
-            // repeated.
-            code = rxResp.Replace(code, m => m.Groups["indent"].Value + gate + m.Value.TrimStart(), 1);
-
-            // If no "bool response = ..." form was found, the code is unchanged, so the bare
-            // ManageOrderSend call is tried as a fallback. When neither form exists, the gate is
-            // silently not injected.
-            if (before == code)
-            {
-                var rxManage = new Regex(
-                    @"(?<indent>\s*)actionTrade\.ManageOrderSend\((?<args>[^;]+)\);",
-                    RegexOptions.CultureInvariant);
-                code = rxManage.Replace(
-                    code,
-                    m => m.Groups["indent"].Value + gate + m.Value.TrimStart(),
-                    1);
-            }
+            code = InsertBeforeFirstOrderSend(code, gate.ToString());
         }
 
         // This reads the same option as hGN.
@@ -415,6 +393,38 @@ public sealed partial class MoneyManagementInjector
                     RegexOptions.CultureInvariant);
         }
 
+        return code;
+    }
+
+    /// <summary>
+    /// Puts <paramref name="gate"/> before the first <c>bool response = actionTrade.ManageOrderSend(…)</c>,
+    /// or else the first bare <c>actionTrade.ManageOrderSend(…)</c>: where the entry gates sit.
+    /// </summary>
+    internal static string InsertBeforeFirstOrderSend(string code, string gate)
+    {
+        var rxResp = new Regex(
+            @"(?<indent>\s*)bool\s+response\s*=\s*actionTrade\.ManageOrderSend\((?<args>[^;]+)\);",
+            RegexOptions.CultureInvariant);
+
+        string before = code;
+        // Only the first order send gets the gate (count 1). The gate text is placed after the
+        // captured indentation, and the matched call is trimmed so its own indentation is not
+        // repeated.
+        code = rxResp.Replace(code, m => m.Groups["indent"].Value + gate + m.Value.TrimStart(), 1);
+
+        // If no "bool response = ..." form was found, the code is unchanged, so the bare
+        // ManageOrderSend call is tried as a fallback. When neither form exists, the gate is
+        // silently not injected.
+        if (before == code)
+        {
+            var rxManage = new Regex(
+                @"(?<indent>\s*)actionTrade\.ManageOrderSend\((?<args>[^;]+)\);",
+                RegexOptions.CultureInvariant);
+            code = rxManage.Replace(
+                code,
+                m => m.Groups["indent"].Value + gate + m.Value.TrimStart(),
+                1);
+        }
         return code;
     }
 }
